@@ -2,37 +2,160 @@ using UnityEngine;
 
 namespace Blockville.Host
 {
-    /// <summary>Blank placeholder art: bodies made of cubes, named as the game's code looks them up.</summary>
+    /// <summary>
+    /// Blank placeholder art: bodies and props made of cubes, named as the game's code looks them
+    /// up. One maker per kind of body, shared by every scene.
+    /// </summary>
     public static class Placeholders
     {
+        /// <summary>The characters of the shared list, as the menus and events name them.</summary>
+        public static readonly string[] CharacterNames =
+        {
+            "Police", "Robber", "PixelRunner", "Tessa", "Frog Suit", "Wren", "Nora", "Farmer", "Zombie", "Tux", "Spider-Man"
+        };
+
         static Mesh cube;
+
+        /// <summary>A different colour for each index, so the bodies of a list tell apart.</summary>
+        public static Color Tint(int index) => new Color(0.25f + 0.7f * ((index * 37) % 10) / 10f, 0.25f + 0.7f * ((index * 53) % 10) / 10f, 0.25f + 0.7f * ((index * 71) % 10) / 10f);
 
         static Mesh CubeMesh => cube ??= StandInEngine.Asset(() => GameObject.CreatePrimitive(PrimitiveType.Cube)).GetComponent<MeshFilter>().sharedMesh;
 
-        /// <summary>A cube with a renderer and no collider.</summary>
-        public static GameObject Part(string name, Transform parent, Vector3 localPosition, Vector3 localScale)
+        /// <summary>A cube with a renderer of that colour and no collider.</summary>
+        public static GameObject Part(string name, Transform parent, Vector3 localPosition, Vector3 localScale, Color color = default)
         {
             GameObject part = new GameObject(name);
             part.AddComponent<MeshFilter>().sharedMesh = CubeMesh;
-            part.AddComponent<MeshRenderer>();
+            part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { color = color.a > 0f ? color : Color.white };
             if (parent != null) part.transform.SetParent(parent, false);
             part.transform.localPosition = localPosition;
             part.transform.localScale = localScale;
             return part;
         }
 
+        /// <summary>A cube with a renderer and a box collider: ground, walls, props.</summary>
+        public static GameObject Block(string name, Transform parent, Vector3 position, Vector3 size, Color color = default)
+        {
+            GameObject block = Part(name, parent, position, size, color);
+            block.AddComponent<BoxCollider>();
+            return block;
+        }
+
         /// <summary>A humanoid about 2 units tall with its feet at the pivot: Body, Head, L_Arm, R_Arm, L_Leg, R_Leg.</summary>
-        public static GameObject Humanoid(string name)
+        public static GameObject Humanoid(string name, Color color = default)
         {
             GameObject root = new GameObject(name);
             Transform t = root.transform;
-            Part("Body", t, new Vector3(0f, 1.15f, 0f), new Vector3(0.6f, 0.8f, 0.35f));
-            Part("Head", t, new Vector3(0f, 1.8f, 0f), new Vector3(0.45f, 0.45f, 0.45f));
-            Part("L_Arm", t, new Vector3(-0.42f, 1.15f, 0f), new Vector3(0.18f, 0.75f, 0.18f));
-            Part("R_Arm", t, new Vector3(0.42f, 1.15f, 0f), new Vector3(0.18f, 0.75f, 0.18f));
-            Part("L_Leg", t, new Vector3(-0.16f, 0.38f, 0f), new Vector3(0.22f, 0.76f, 0.22f));
-            Part("R_Leg", t, new Vector3(0.16f, 0.38f, 0f), new Vector3(0.22f, 0.76f, 0.22f));
+            Part("Body", t, new Vector3(0f, 1.15f, 0f), new Vector3(0.6f, 0.8f, 0.35f), color);
+            Part("Head", t, new Vector3(0f, 1.8f, 0f), new Vector3(0.45f, 0.45f, 0.45f), new Color(0.96f, 0.8f, 0.66f));
+            Part("L_Arm", t, new Vector3(-0.42f, 1.15f, 0f), new Vector3(0.18f, 0.75f, 0.18f), color);
+            Part("R_Arm", t, new Vector3(0.42f, 1.15f, 0f), new Vector3(0.18f, 0.75f, 0.18f), color);
+            Part("L_Leg", t, new Vector3(-0.16f, 0.38f, 0f), new Vector3(0.22f, 0.76f, 0.22f), new Color(0.2f, 0.22f, 0.3f));
+            Part("R_Leg", t, new Vector3(0.16f, 0.38f, 0f), new Vector3(0.22f, 0.76f, 0.22f), new Color(0.2f, 0.22f, 0.3f));
             return root;
+        }
+
+        /// <summary>
+        /// A new object kept inactive while it is set up, as a scene object is loaded: its scripts
+        /// wake with their fields already set. The makers below return their bodies inactive;
+        /// SetActive(true) brings one into play, and a template stays as it is.
+        /// </summary>
+        static GameObject Inactive(string name)
+        {
+            GameObject root = new GameObject(name);
+            root.SetActive(false);
+            return root;
+        }
+
+        /// <summary>A chicken: ChaosChicken with its body and capsule, and a visual with wings, legs and feet.</summary>
+        public static ChaosChicken Chicken(string name)
+        {
+            GameObject root = Inactive(name);
+            ChaosChicken chicken = root.AddComponent<ChaosChicken>();
+            CapsuleCollider capsule = root.GetComponent<CapsuleCollider>();
+            capsule.center = new Vector3(0f, 0.36f, 0f);
+            capsule.radius = 0.3f;
+            capsule.height = 0.72f;
+            Transform visual = new GameObject("Chicken Visual").transform;
+            visual.SetParent(root.transform, false);
+            visual.localScale = Vector3.one * 0.15f;
+            Color white = Color.white, orange = new Color(1f, 0.55f, 0.1f);
+            Part("Body", visual, new Vector3(0f, 3f, 0f), new Vector3(2.4f, 2f, 3f), white);
+            Part("Head", visual, new Vector3(0f, 4.6f, 1.2f), new Vector3(1.2f, 1.2f, 1.2f), white);
+            Part("L Wing", visual, new Vector3(-1.35f, 3f, 0f), new Vector3(0.3f, 1.4f, 2f), white);
+            Part("R Wing", visual, new Vector3(1.35f, 3f, 0f), new Vector3(0.3f, 1.4f, 2f), white);
+            Part("L Leg", visual, new Vector3(-0.5f, 2f, 0f), new Vector3(0.25f, 1.2f, 0.25f), orange);
+            Part("L Foot", visual, new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.6f, 0.2f, 0.8f), orange);
+            Part("R Leg", visual, new Vector3(0.5f, 2f, 0f), new Vector3(0.25f, 1.2f, 0.25f), orange);
+            Part("R Foot", visual, new Vector3(0.5f, 0f, -0.5f), new Vector3(0.6f, 0.2f, 0.8f), orange);
+            chicken.visual = visual;
+            return chicken;
+        }
+
+        /// <summary>BOB: BobRealityNPC with a humanoid visual and its six limbs assigned.</summary>
+        public static BobRealityNPC Bob(string name)
+        {
+            GameObject root = Inactive(name);
+            Transform visual = Humanoid("BOB Visual", new Color(0.3f, 0.5f, 0.95f)).transform;
+            visual.SetParent(root.transform, false);
+            BobRealityNPC bob = root.AddComponent<BobRealityNPC>();
+            bob.visual = visual;
+            bob.body = visual.Find("Body"); bob.head = visual.Find("Head");
+            bob.leftArm = visual.Find("L_Arm"); bob.rightArm = visual.Find("R_Arm");
+            bob.leftLeg = visual.Find("L_Leg"); bob.rightLeg = visual.Find("R_Leg");
+            return bob;
+        }
+
+        /// <summary>A four-legged YetiHunter (the coyote): Body, Head with Mouth_Top, Tail and four legs.</summary>
+        public static YetiHunter Quadruped(string name)
+        {
+            GameObject root = Inactive(name);
+            CharacterController controller = root.AddComponent<CharacterController>();
+            controller.center = new Vector3(0f, 0.62f, 0f);
+            controller.radius = 0.45f;
+            controller.height = 1.24f;
+            Transform visual = new GameObject("Coyote Visual").transform;
+            visual.SetParent(root.transform, false);
+            visual.localScale = Vector3.one * 0.3f;
+            Color fur = new Color(0.72f, 0.55f, 0.36f);
+            Part("Body", visual, new Vector3(0f, 2.4f, 0f), new Vector3(1.6f, 1.4f, 3.6f), fur);
+            Transform head = Part("Head", visual, new Vector3(0f, 3.4f, 2.4f), new Vector3(1.3f, 1.3f, 1.3f), fur).transform;
+            Part("Mouth_Top", head, new Vector3(0f, -0.1f, 0.6f), new Vector3(0.5f, 0.25f, 0.6f), fur);
+            Part("Tail", visual, new Vector3(0f, 2.8f, -2.2f), new Vector3(0.4f, 0.4f, 1.8f), fur);
+            Part("FL Leg", visual, new Vector3(-0.6f, 1f, 1.3f), new Vector3(0.4f, 2f, 0.4f), fur);
+            Part("FR Leg", visual, new Vector3(0.6f, 1f, 1.3f), new Vector3(0.4f, 2f, 0.4f), fur);
+            Part("BL Leg", visual, new Vector3(-0.6f, 1f, -1.3f), new Vector3(0.4f, 2f, 0.4f), fur);
+            Part("BR Leg", visual, new Vector3(0.6f, 1f, -1.3f), new Vector3(0.4f, 2f, 0.4f), fur);
+            YetiHunter hunter = root.AddComponent<YetiHunter>();
+            hunter.visual = visual;
+            hunter.quadruped = true;
+            return hunter;
+        }
+
+        /// <summary>A door leaf turning on a hinge at its left edge: BlockvilleGrabbable, HingeJoint, Rigidbody, BoxCollider.</summary>
+        public static BlockvilleGrabbable HingedDoor(string name, Transform parent, Vector3 position, float yaw, float minimumAngle, float maximumAngle)
+        {
+            GameObject door = Block(name, parent, position, new Vector3(1.2f, 2.2f, 0.12f), new Color(0.55f, 0.35f, 0.2f));
+            door.SetActive(false);
+            door.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            door.AddComponent<Rigidbody>().mass = 20f;
+            HingeJoint hinge = door.AddComponent<HingeJoint>();
+            hinge.anchor = new Vector3(-0.5f, 0f, 0f);
+            hinge.axis = Vector3.up;
+            hinge.useLimits = true;
+            hinge.limits = new JointLimits { min = minimumAngle, max = maximumAngle };
+            BlockvilleGrabbable grabbable = door.AddComponent<BlockvilleGrabbable>();
+            grabbable.displayName = name;
+            door.SetActive(true);
+            return grabbable;
+        }
+
+        /// <summary>Keeps a template out of play: inactive under the given holder, as the scene stores it.</summary>
+        public static GameObject Template(GameObject template, Transform holder)
+        {
+            template.SetActive(false);
+            template.transform.SetParent(holder, false);
+            return template;
         }
     }
 }

@@ -68,12 +68,16 @@ namespace UnityEngine
 
         public static void LoadSceneNow(string name)
         {
+            if (!sceneBuilders.TryGetValue(name, out Action builder))
+            {
+                Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings.");
+                return;
+            }
             foreach (GameObject go in objects.ToArray())
                 if (!go.destroyed && !go.isAsset && go.transform.parent == null && !go.dontDestroyOnLoad) DestroyNow(go);
             objects.RemoveAll(o => o.destroyed);
             ActiveSceneName = name;
-            if (sceneBuilders.TryGetValue(name, out Action builder)) builder();
-            else Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings.");
+            builder();
         }
 
         internal static void RequestScene(string name) => pendingScene = name;

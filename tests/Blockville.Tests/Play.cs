@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Blockville.Host;
@@ -21,5 +22,22 @@ namespace Blockville.Tests
         public static GameHost Start(params string[] args) => new GameHost(args);
 
         public static bool Logged(string text) => StandInEngine.Log.Any(line => line.Contains(text));
+
+        /// <summary>Clicks the middle of the button of the last frame whose text starts with the label, and runs one more frame.</summary>
+        public static void Click(GameHost host, string label)
+        {
+            ScreenItem button = StandInEngine.LastScreen.First(item => item.Kind == "button" && item.Text.StartsWith(label));
+            host.Execute(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", button.Rect.center.x, button.Rect.center.y));
+            host.Execute("frames 1");
+        }
+
+        /// <summary>Where a world point shows on the screen, in the pixels the mouse commands take.</summary>
+        public static string ScreenPoint(Vector3 world)
+        {
+            Vector3 viewport = UnityEngine.Object.FindAnyObjectByType<Camera>().WorldToViewportPoint(world);
+            return string.Format(CultureInfo.InvariantCulture, "{0:F0} {1:F0}", viewport.x * Screen.width, (1f - viewport.y) * Screen.height);
+        }
+
+        public static Vector3 Position(string name) => StandInEngine.FindByName(name).transform.position;
     }
 }
