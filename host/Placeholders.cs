@@ -33,26 +33,43 @@ namespace Blockville.Host
             return part;
         }
 
-        /// <summary>A cube with a renderer and a box collider: ground, walls, props.</summary>
+        /// <summary>A cube with a renderer and a box collider at a world position and size: ground, walls, props.</summary>
         public static GameObject Block(string name, Transform parent, Vector3 position, Vector3 size, Color color = default)
         {
-            GameObject block = Part(name, parent, position, size, color);
+            GameObject block = Part(name, null, position, size, color);
             block.AddComponent<BoxCollider>();
+            if (parent != null) block.transform.SetParent(parent, true);
             return block;
         }
 
-        /// <summary>A humanoid about 2 units tall with its feet at the pivot: Body, Head, L_Arm, R_Arm, L_Leg, R_Leg.</summary>
+        /// <summary>
+        /// A humanoid about 1.9 units tall with its feet at the pivot, modelled as the game's
+        /// characters are: facing -z (so it stands turned half round to face +z), each part a
+        /// pivot at a tenth scale (shoulders and hips for the limbs) holding its cube, so an arm's
+        /// grip at (∓0.5, -6.5, 0) sits at the hand. Parts: Body, Head, L_Arm, R_Arm, L_Leg, R_Leg.
+        /// </summary>
         public static GameObject Humanoid(string name, Color color = default)
         {
             GameObject root = new GameObject(name);
             Transform t = root.transform;
-            Part("Body", t, new Vector3(0f, 1.15f, 0f), new Vector3(0.6f, 0.8f, 0.35f), color);
-            Part("Head", t, new Vector3(0f, 1.8f, 0f), new Vector3(0.45f, 0.45f, 0.45f), new Color(0.96f, 0.8f, 0.66f));
-            Part("L_Arm", t, new Vector3(-0.42f, 1.15f, 0f), new Vector3(0.18f, 0.75f, 0.18f), color);
-            Part("R_Arm", t, new Vector3(0.42f, 1.15f, 0f), new Vector3(0.18f, 0.75f, 0.18f), color);
-            Part("L_Leg", t, new Vector3(-0.16f, 0.38f, 0f), new Vector3(0.22f, 0.76f, 0.22f), new Color(0.2f, 0.22f, 0.3f));
-            Part("R_Leg", t, new Vector3(0.16f, 0.38f, 0f), new Vector3(0.22f, 0.76f, 0.22f), new Color(0.2f, 0.22f, 0.3f));
+            t.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            Color skin = new Color(0.96f, 0.8f, 0.66f), legs = new Color(0.2f, 0.22f, 0.3f);
+            Limb("Body", t, new Vector3(0f, 1.1f, 0f), Vector3.zero, new Vector3(6f, 7f, 3.5f), color);
+            Limb("Head", t, new Vector3(0f, 1.45f, 0f), new Vector3(0f, 2.25f, 0f), Vector3.one * 4.5f, skin);
+            Limb("L_Arm", t, new Vector3(0.41f, 1.42f, 0f), new Vector3(0f, -3.5f, 0f), new Vector3(1.8f, 7f, 1.8f), color);
+            Limb("R_Arm", t, new Vector3(-0.41f, 1.42f, 0f), new Vector3(0f, -3.5f, 0f), new Vector3(1.8f, 7f, 1.8f), color);
+            Limb("L_Leg", t, new Vector3(0.16f, 0.75f, 0f), new Vector3(0f, -3.75f, 0f), new Vector3(2.2f, 7.5f, 2.2f), legs);
+            Limb("R_Leg", t, new Vector3(-0.16f, 0.75f, 0f), new Vector3(0f, -3.75f, 0f), new Vector3(2.2f, 7.5f, 2.2f), legs);
             return root;
+        }
+
+        static void Limb(string name, Transform parent, Vector3 pivot, Vector3 meshOffset, Vector3 meshSize, Color color)
+        {
+            Transform limb = new GameObject(name).transform;
+            limb.SetParent(parent, false);
+            limb.localPosition = pivot;
+            limb.localScale = Vector3.one * 0.1f;
+            Part(name + " Mesh", limb, meshOffset, meshSize, color);
         }
 
         /// <summary>

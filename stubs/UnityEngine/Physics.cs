@@ -38,7 +38,7 @@ namespace UnityEngine
         }
 
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
-        public Bounds bounds { get { Bounds local = LocalBox; return Physics.WorldBox(transform, local.center, local.size); } }
+        public virtual Bounds bounds { get { Bounds local = LocalBox; return Physics.WorldBox(transform, local.center, local.size); } }
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
         internal override void OnAttached() => Physics.colliders.Add(this);
@@ -615,6 +615,17 @@ namespace UnityEngine
         public Vector3 velocity => m_Velocity;
 
         internal override Bounds LocalBox => new Bounds(center, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));
+
+        /// <summary>The capsule stays upright whichever way the character turns, so its box does not turn with it.</summary>
+        public override Bounds bounds
+        {
+            get
+            {
+                Vector3 scale = transform.lossyScale;
+                Bounds local = LocalBox;
+                return new Bounds(transform.TransformPoint(center), Vector3.Scale(local.size, new Vector3(Math.Abs(scale.x), Math.Abs(scale.y), Math.Abs(scale.z))));
+            }
+        }
 
         public CollisionFlags Move(Vector3 motion)
         {
