@@ -123,7 +123,8 @@ namespace Blockville.Host
         static string Screen()
         {
             StringBuilder text = new StringBuilder();
-            foreach (ScreenItem item in StandInEngine.LastScreen) text.Append(item).Append('\n');
+            foreach (ScreenItem item in StandInEngine.LastScreen)
+                if (item.Kind != "texture") text.Append(item).Append('\n');
             return text.ToString();
         }
 

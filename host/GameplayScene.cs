@@ -41,11 +41,11 @@ namespace Blockville.Host
                 chicken.gameObject.SetActive(true);
             }
 
-            PlayerMovementTest player = KeyboardPlayer(new Vector3(0f, 0.05f, 0f));
+            Transform templates = new GameObject("Character Templates").transform;
+            PlayerMovementTest player = KeyboardPlayer(new Vector3(0f, 0.05f, 0f), templates);
 
             GameObject systems = new GameObject("Gameplay Systems");
             systems.SetActive(false);
-            Transform templates = new GameObject("Character Templates").transform;
             CharacterSelectionMenu selection = systems.AddComponent<CharacterSelectionMenu>();
             selection.player = player;
             selection.options = PlayableCharacters.Select((name, i) => new CharacterSelectionMenu.CharacterOption
@@ -57,9 +57,15 @@ namespace Blockville.Host
             split.keyboardPlayer = player;
             split.characterSelector = selection;
             selection.splitScreen = split;
+            BlockyPauseMenu pause = systems.AddComponent<BlockyPauseMenu>();
+            pause.characterSelector = selection;
+            pause.splitScreen = split;
             systems.AddComponent<WorldFallManager>();
             systems.SetActive(true);
         }
+
+        static Transform Form(string name, Color color, Transform templates) =>
+            Placeholders.Template(Placeholders.Humanoid(name + " Form Template", color), templates).transform;
 
         /// <summary>An island: a root object whose top surface is at the given point, with its ground block.</summary>
         static Transform Island(string name, Vector3 top, Vector3 size, Color color)
@@ -70,8 +76,11 @@ namespace Blockville.Host
             return island;
         }
 
-        /// <summary>The keyboard player: CharacterController, PlayerMovementTest, a humanoid visual and a camera pivot whose camera sits behind it.</summary>
-        static PlayerMovementTest KeyboardPlayer(Vector3 position)
+        /// <summary>
+        /// The keyboard player: CharacterController, PlayerMovementTest, a humanoid visual, a camera
+        /// pivot whose camera sits behind it, and its chat with the forms the codes give.
+        /// </summary>
+        static PlayerMovementTest KeyboardPlayer(Vector3 position, Transform templates)
         {
             GameObject root = new GameObject("Player");
             root.SetActive(false);
@@ -95,6 +104,12 @@ namespace Blockville.Host
             PlayerMovementTest player = root.AddComponent<PlayerMovementTest>();
             player.visual = visual;
             player.cameraPivot = pivot;
+            PrivatePlayerChat chat = root.AddComponent<PrivatePlayerChat>();
+            chat.player = player;
+            chat.ghostTemplate = Form("Ghost", new Color(0.92f, 0.95f, 1f), templates);
+            chat.dummyTemplate = Form("Crash Test Dummy", new Color(0.95f, 0.8f, 0.2f), templates);
+            chat.syrelorTemplate = Form("Syrelor", new Color(0.45f, 0.2f, 0.7f), templates);
+            chat.cynetraTemplate = Form("Cynetra", new Color(0.15f, 0.7f, 0.75f), templates);
             root.SetActive(true);
             return player;
         }

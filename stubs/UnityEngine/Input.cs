@@ -56,6 +56,9 @@ namespace UnityEngine
             if (pressed) { held.Add(key); down.Add(key); }
             else { held.Remove(key); up.Add(key); }
             if (key == KeyCode.Mouse0 && pressed) GuiPressPosition = GuiMousePosition;
+            // Enter and backspace reach the typed text as Unity puts them there.
+            if (pressed && (key == KeyCode.Return || key == KeyCode.KeypadEnter)) typed += "\n";
+            if (pressed && key == KeyCode.Backspace) typed += "\b";
         }
 
         /// <summary>Screen pixels with the origin at the top left, as the screen list gives them.</summary>

@@ -7,10 +7,10 @@ namespace Blockville.Tests
 {
     public class GameplayTests
     {
-        static PlayerMovementTest Player => UnityEngine.Object.FindAnyObjectByType<PlayerMovementTest>();
+        internal static PlayerMovementTest Player => StandInEngine.FindByName("Player").GetComponent<PlayerMovementTest>();
 
         /// <summary>Opens the gameplay scene, starts play and puts a character with no ability on the player.</summary>
-        static GameHost Game()
+        internal static GameHost Game()
         {
             GameHost host = Play.Start("--scene", "PlayerMovementTest");
             host.Execute("frames 3");
@@ -21,7 +21,7 @@ namespace Blockville.Tests
         }
 
         /// <summary>Puts a character on the player through the selection menu's own apply.</summary>
-        static void Become(GameHost host, string character)
+        internal static void Become(GameHost host, string character)
         {
             CharacterSelectionMenu menu = UnityEngine.Object.FindAnyObjectByType<CharacterSelectionMenu>();
             Assert.True(menu.ApplyCharacter(Player, Array.FindIndex(menu.options, option => option.displayName == character)));
