@@ -133,12 +133,10 @@ namespace Blockville.Tests
                 Assert.DoesNotContain(label + "\n", host.Execute("screen"));
             }
             Assert.Contains("CAMERA FOV        75", host.Execute("screen"));
-            host = Play.Start("--scene", "BlockvilleMainMenu");
+            host = Play.Restart("--scene", "BlockvilleMainMenu");
             host.Execute("frames 2");
             Play.Click(host, "OPTIONS");
             Assert.Contains("CAMERA FOV        75", host.Execute("screen"));
-            Play.Click(host, "CAMERA FOV");
-            Play.Click(host, "PLAYER 1 GAMEPAD");
         }
 
         [Fact]
@@ -165,6 +163,7 @@ namespace Blockville.Tests
             host.Execute("frames 2");
             Play.Click(host, "KEY BINDINGS");
             Play.Click(host, "RESET DEFAULTS");
+            Assert.Contains("JUMP  :  SPACE", host.Execute("screen"));
             Assert.Equal(KeyCode.Space, BlockvilleInputBindings.Get(BlockvilleInputBindings.Action.Jump));
         }
 

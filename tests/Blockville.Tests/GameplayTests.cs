@@ -46,7 +46,7 @@ namespace Blockville.Tests
             Play.Click(host, "START GAME");
             Assert.Equal(1f, Time.timeScale);
             string chosen = Player.visual.name;
-            host = Play.Start("--scene", "PlayerMovementTest");
+            host = Play.Restart("--scene", "PlayerMovementTest");
             host.Execute("frames 3");
             Assert.Equal(chosen, Player.visual.name);
         }

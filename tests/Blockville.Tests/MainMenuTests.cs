@@ -6,9 +6,9 @@ namespace Blockville.Tests
 {
     public class MainMenuTests
     {
-        static GameHost Menu()
+        static GameHost Menu(bool restart = false)
         {
-            GameHost host = Play.Start("--scene", "BlockvilleMainMenu");
+            GameHost host = restart ? Play.Restart("--scene", "BlockvilleMainMenu") : Play.Start("--scene", "BlockvilleMainMenu");
             host.Execute("frames 2");
             return host;
         }
@@ -48,10 +48,9 @@ namespace Blockville.Tests
             Assert.Contains("RENDER SCALE      110%", host.Execute("screen"));
             Play.Click(host, "< BACK");
             Assert.False(Director.OptionsOpen);
-            host = Menu();
+            host = Menu(restart: true);
             Play.Click(host, "OPTIONS");
             Assert.Contains("RENDER SCALE      110%", host.Execute("screen"));
-            Play.Click(host, "RENDER SCALE");
         }
 
         [Fact]

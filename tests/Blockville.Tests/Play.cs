@@ -19,7 +19,15 @@ namespace Blockville.Tests
             StandInEngine.LogWritten += (line, error) => { };
         }
 
-        public static GameHost Start(params string[] args) => new GameHost(args);
+        /// <summary>A first start of the game: its saved settings are cleared first.</summary>
+        public static GameHost Start(params string[] args)
+        {
+            File.Delete(Environment.GetEnvironmentVariable("BLOCKVILLE_PLAYERPREFS"));
+            return Restart(args);
+        }
+
+        /// <summary>A start that keeps what earlier runs saved.</summary>
+        public static GameHost Restart(params string[] args) => new GameHost(args);
 
         public static bool Logged(string text) => StandInEngine.Log.Any(line => line.Contains(text));
 
