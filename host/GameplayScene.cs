@@ -46,22 +46,108 @@ namespace Blockville.Host
 
             GameObject systems = new GameObject("Gameplay Systems");
             systems.SetActive(false);
+            Transform[] characterTemplates = PlayableCharacters.Select((name, i) =>
+                Placeholders.Template(Placeholders.Humanoid(name + " Template", Placeholders.Tint(i)), templates).transform).ToArray();
             CharacterSelectionMenu selection = systems.AddComponent<CharacterSelectionMenu>();
             selection.player = player;
             selection.options = PlayableCharacters.Select((name, i) => new CharacterSelectionMenu.CharacterOption
             {
                 displayName = name,
-                template = Placeholders.Template(Placeholders.Humanoid(name + " Template", Placeholders.Tint(i)), templates).transform
+                template = characterTemplates[i]
             }).ToArray();
+            NPCSpawner spawner = Spawner(systems, player, templates, characterTemplates);
+            selection.npcSpawner = spawner;
             SplitScreenPlayers split = systems.AddComponent<SplitScreenPlayers>();
             split.keyboardPlayer = player;
             split.characterSelector = selection;
+            split.npcSpawner = spawner;
             selection.splitScreen = split;
             BlockyPauseMenu pause = systems.AddComponent<BlockyPauseMenu>();
             pause.characterSelector = selection;
             pause.splitScreen = split;
+            pause.npcSpawner = spawner;
             systems.AddComponent<WorldFallManager>();
+            NaturalNPCPopulation population = systems.AddComponent<NaturalNPCPopulation>();
+            population.spawner = spawner;
+            population.residents = new[]
+            {
+                Resident("Police", "Neighborhood Square", "Neighborhood Island", new Vector3(-6f, 0.05f, 4f)),
+                Resident("Robber", "Neighborhood Alley", "Neighborhood Island", new Vector3(6f, 0.05f, -4f)),
+                Resident("Zombie", "City Plaza", "Blockville City", new Vector3(0f, 0.05f, 0f)),
+                Resident("Tux", "City Corner", "Blockville City", new Vector3(12f, 0.05f, 10f)),
+                Resident("Farmer", "Farm Field", "Farm and Forest Island", new Vector3(-10f, 0.05f, 8f)),
+            };
             systems.SetActive(true);
+            Creatures();
+
+            NaturalNPCPopulation.Resident Resident(string character, string location, string island, Vector3 localPosition) => new NaturalNPCPopulation.Resident
+            {
+                characterName = character,
+                locationName = location,
+                template = characterTemplates[System.Array.IndexOf(PlayableCharacters, character)],
+                homeIsland = GameObject.Find(island).transform,
+                localPosition = localPosition,
+            };
+        }
+
+        /// <summary>The NPC spawner with its templates, and its menu: every character of the shared list and the five creatures.</summary>
+        static NPCSpawner Spawner(GameObject systems, PlayerMovementTest player, Transform templates, Transform[] characterTemplates)
+        {
+            NPCSpawner spawner = systems.AddComponent<NPCSpawner>();
+            spawner.player = player.transform;
+            spawner.npcVisualTemplate = Placeholders.Template(Placeholders.Humanoid("Crash Test Dummy Template", new Color(0.95f, 0.8f, 0.2f)), templates).transform;
+            spawner.chickenTemplate = Placeholders.Template(Placeholders.Chicken("Chicken Template").gameObject, templates);
+            spawner.squishCubeTemplate = Placeholders.Template(Placeholders.SquishCube("Squish Cube Template").gameObject, templates);
+            spawner.voidJellyTemplate = Placeholders.Template(Placeholders.VoidJelly("Void Jelly Template").gameObject, templates);
+            spawner.bobTemplate = Placeholders.Template(Placeholders.Bob("BOB Template").gameObject, templates);
+            spawner.coyoteTemplate = Placeholders.Template(Placeholders.Quadruped("Coyote Template").gameObject, templates);
+            NPCSpawnMenu menu = new GameObject("NPC Spawn Menu").AddComponent<NPCSpawnMenu>();
+            menu.spawner = spawner;
+            menu.options = PlayableCharacters.Select((name, i) => new NPCSpawnMenu.SpawnOption { displayName = name, template = characterTemplates[i] })
+                .Concat(new[]
+                {
+                    new NPCSpawnMenu.SpawnOption { displayName = "Chicken", chicken = true },
+                    new NPCSpawnMenu.SpawnOption { displayName = "Squish Cube", squishCube = true },
+                    new NPCSpawnMenu.SpawnOption { displayName = "Void Jelly", voidJelly = true },
+                    new NPCSpawnMenu.SpawnOption { displayName = "BOB", bob = true },
+                    new NPCSpawnMenu.SpawnOption { displayName = "Coyote", coyote = true },
+                }).ToArray();
+            spawner.spawnMenu = menu;
+            return spawner;
+        }
+
+        /// <summary>
+        /// The creatures: the Yeti in its cave on the snowy island, the forest coyote, the sand worm,
+        /// the floating island's squish cube and void jelly, and the rare BOB.
+        /// </summary>
+        static void Creatures()
+        {
+            Transform snow = GameObject.Find("Snowy Tundra Island").transform;
+            Color rock = new Color(0.5f, 0.52f, 0.56f);
+            // A tunnel into the island's west end: the Yeti's home at its back, the mouth 15 units
+            // away, so the guard zone (13) stays inside and a chase leaves by the mouth.
+            Placeholders.Block("Yeti Cave Back Wall", snow, new Vector3(-97f, 5f, 0f), new Vector3(1f, 5f, 12f), rock);
+            Placeholders.Block("Yeti Cave North Wall", snow, new Vector3(-88f, 5f, 6f), new Vector3(17f, 5f, 1f), rock);
+            Placeholders.Block("Yeti Cave South Wall", snow, new Vector3(-88f, 5f, -6f), new Vector3(17f, 5f, 1f), rock);
+            Placeholders.Block("Yeti Cave Roof", snow, new Vector3(-88f, 8f, 0f), new Vector3(18f, 1f, 13f), rock);
+            Transform entrance = new GameObject("Yeti Cave Entrance").transform;
+            entrance.SetParent(snow, false);
+            entrance.position = new Vector3(-79f, 2.5f, 0f);
+            YetiHunter yeti = Placeholders.Yeti("Yeti");
+            yeti.caveEntrance = entrance;
+            Place(yeti, new Vector3(-94f, 2.55f, 0f), 90f);
+
+            Place(Placeholders.Quadruped("Forest Coyote"), new Vector3(12f, 4.05f, -118f), 0f);
+            Place(Placeholders.SandWorm("Sand Worm"), new Vector3(0f, 0f, 80f), 0f);
+            Place(Placeholders.SquishCube("Floating Island Squish Cube"), new Vector3(84f, 18.05f, 74f), 0f);
+            Place(Placeholders.VoidJelly("Floating Island Void Jelly"), new Vector3(96f, 21f, 86f), 0f);
+            Place(Placeholders.Bob("Rare BOB"), new Vector3(15f, 0f, 15f), 0f);
+        }
+
+        static void Place(Component creature, Vector3 position, float yaw)
+        {
+            creature.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
+            creature.gameObject.SetActive(true);
         }
 
         static Transform Form(string name, Color color, Transform templates) =>

@@ -149,6 +149,80 @@ namespace Blockville.Host
             return hunter;
         }
 
+        /// <summary>The Yeti: a two-legged YetiHunter with a humanoid visual, larger than a player.</summary>
+        public static YetiHunter Yeti(string name)
+        {
+            GameObject root = Inactive(name);
+            CharacterController controller = root.AddComponent<CharacterController>();
+            controller.center = new Vector3(0f, 1.3f, 0f);
+            controller.radius = 0.7f;
+            controller.height = 2.6f;
+            Transform visual = Humanoid("Yeti Visual", new Color(0.9f, 0.93f, 0.98f)).transform;
+            visual.SetParent(root.transform, false);
+            visual.localScale = Vector3.one * 1.35f;
+            YetiHunter hunter = root.AddComponent<YetiHunter>();
+            hunter.visual = visual;
+            return hunter;
+        }
+
+        /// <summary>A squish cube: SquishCubeNPC on its controller, with a cube visual that squashes.</summary>
+        public static SquishCubeNPC SquishCube(string name)
+        {
+            GameObject root = Inactive(name);
+            CharacterController controller = root.AddComponent<CharacterController>();
+            controller.center = new Vector3(0f, 0.5f, 0f);
+            controller.radius = 0.5f;
+            controller.height = 1f;
+            SquishCubeNPC cube = root.AddComponent<SquishCubeNPC>();
+            cube.visual = Part("Squish Cube Visual", root.transform, new Vector3(0f, 0.5f, 0f), Vector3.one, new Color(0.5f, 0.9f, 0.6f)).transform;
+            return cube;
+        }
+
+        /// <summary>A void jelly: a bell with tentacles of joints named "Joint__T01 Seg 1" onward.</summary>
+        public static VoidJellyNPC VoidJelly(string name)
+        {
+            GameObject root = Inactive(name);
+            Transform visual = new GameObject("Void Jelly Visual").transform;
+            visual.SetParent(root.transform, false);
+            Color violet = new Color(0.45f, 0.2f, 0.75f);
+            Part("Bell", visual, Vector3.zero, new Vector3(1.4f, 0.8f, 1.4f), violet);
+            for (int tentacle = 1; tentacle <= 4; tentacle++)
+            {
+                Transform parent = visual;
+                Vector3 start = Quaternion.Euler(0f, tentacle * 90f, 0f) * new Vector3(0.45f, -0.4f, 0f);
+                for (int segment = 1; segment <= 3; segment++)
+                {
+                    Transform joint = new GameObject(string.Format("Joint__T{0:00} Seg {1}", tentacle, segment)).transform;
+                    joint.SetParent(parent, false);
+                    joint.localPosition = segment == 1 ? start : new Vector3(0f, -0.35f, 0f);
+                    Part("Tentacle", joint, new Vector3(0f, -0.17f, 0f), new Vector3(0.12f, 0.35f, 0.12f), violet);
+                    parent = joint;
+                }
+            }
+            VoidJellyNPC jelly = root.AddComponent<VoidJellyNPC>();
+            jelly.visual = visual;
+            return jelly;
+        }
+
+        /// <summary>A sand worm: a buried body of "Seg 1".."Seg 8" with a "Head Joint" leading along -z.</summary>
+        public static SandWorm SandWorm(string name)
+        {
+            GameObject root = Inactive(name);
+            Transform visual = new GameObject("Sand Worm Visual").transform;
+            visual.SetParent(root.transform, false);
+            Color sand = new Color(0.8f, 0.6f, 0.4f);
+            for (int i = 1; i <= 8; i++)
+                Part("Seg " + i, visual, new Vector3(0f, 0f, (i - 1) * 0.9f), Vector3.one * (1.3f - i * 0.06f), sand);
+            Transform head = new GameObject("Head Joint").transform;
+            head.SetParent(visual, false);
+            head.localPosition = new Vector3(0f, 0.2f, -0.9f);
+            head.localScale = Vector3.one * 0.1f;
+            Part("Worm Head", head, Vector3.zero, Vector3.one * 13f, sand);
+            SandWorm worm = root.AddComponent<SandWorm>();
+            worm.visual = visual;
+            return worm;
+        }
+
         /// <summary>A door leaf turning on a hinge at its left edge: BlockvilleGrabbable, HingeJoint, Rigidbody, BoxCollider.</summary>
         public static BlockvilleGrabbable HingedDoor(string name, Transform parent, Vector3 position, float yaw, float minimumAngle, float maximumAngle)
         {

@@ -423,7 +423,7 @@ namespace UnityEngine
             Overlap(new Bounds(center, OrientedExtents(halfExtents, orientation) * 2f), layerMask, queryTriggerInteraction);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Overlap(new Bounds(position, Vector3.one * (radius * 2f)), layerMask, queryTriggerInteraction);
+            colliders.Where(c => Passes(c, layerMask, queryTriggerInteraction) && (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -524,11 +524,14 @@ namespace UnityEngine
                         float into = Vector3.Dot(v - otherVelocity, normal);
                         if (into < 0f)
                         {
+                            // The push stops motion into the face; Coulomb friction (0.6, Unity's
+                            // default) slows the sliding by at most 0.6 of that change.
                             v -= normal * into;
                             Vector3 along = Vector3.ProjectOnPlane(v - otherVelocity, normal);
-                            v -= along * 0.15f;
+                            float slow = Math.Min(along.magnitude, 0.6f * -into);
+                            if (slow > 0f) v -= along.normalized * slow;
                             body.linearVelocity = v;
-                            body.angularVelocity *= 0.85f;
+                            body.angularVelocity *= 0.95f;
                         }
                     }
                     if (now.Add((mine, other)) && !now.Contains((other, mine))) events.Add((mine, other, relative));

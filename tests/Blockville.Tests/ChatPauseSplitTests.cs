@@ -11,7 +11,7 @@ namespace Blockville.Tests
         static PrivatePlayerChat Chat => Player.GetComponent<PrivatePlayerChat>();
         static BlockyPauseMenu Pause => Object.FindAnyObjectByType<BlockyPauseMenu>();
 
-        static void Say(GameHost host, string text)
+        internal static void Say(GameHost host, string text)
         {
             host.Execute("press T");
             host.Execute("type " + text);
