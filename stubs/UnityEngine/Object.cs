@@ -15,6 +15,11 @@ namespace UnityEngine
     {
         internal bool destroyed;
         string objectName = "";
+        static int lastInstanceId;
+        readonly int instanceId = --lastInstanceId;
+
+        internal static void ResetInstanceIds() => lastInstanceId = 0;
+        public int GetInstanceID() => instanceId;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
@@ -28,7 +33,7 @@ namespace UnityEngine
         public static bool operator !=(Object x, Object y) => !(x == y);
         public static implicit operator bool(Object exists) => !ReferenceEquals(exists, null) && !exists.destroyed;
         public override bool Equals(object other) => ReferenceEquals(this, other);
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode() => instanceId;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static void Destroy(Object obj)

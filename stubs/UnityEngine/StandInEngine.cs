@@ -64,6 +64,7 @@ namespace UnityEngine
             Time.Reset(); Input.Reset(); Physics.Reset(); Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
             UnityEngine.Rendering.SplashScreen.Reset();
             Random.InitState(12345);
+            Object.ResetInstanceIds();
         }
 
         public static void LoadSceneNow(string name)

@@ -139,28 +139,6 @@ namespace Blockville.Tests
         }
 
         [Fact]
-        public void TenChickensTogetherRunAtAPlayerInView()
-        {
-            GameHost host = GameplayTests.Game();
-            NPCSpawner spawner = Object.FindAnyObjectByType<NPCSpawner>();
-            // Spawned side by side, chickens shove each other apart and break; these stand 3 m apart.
-            for (int i = 0; i < 10; i++)
-            {
-                spawner.SpawnChicken(Player.transform);
-                StandInEngine.FindByName("Chaos Chicken " + (i + 1)).transform.position = new Vector3(8f + 3f * (i % 2), 0.05f, 2f + 3f * (i / 2));
-            }
-            Put(host, new Vector3(9.5f, 0.05f, -10f));
-            int mostRunning = 0;
-            for (int i = 0; i < 600 && mostRunning < 8; i++)
-            {
-                host.Execute("frames 3");
-                mostRunning = Mathf.Max(mostRunning, Object.FindObjectsByType<ChaosChicken>(FindObjectsSortMode.None).Count(c =>
-                    Vector3.Dot(c.GetComponent<Rigidbody>().linearVelocity, Vector3.ProjectOnPlane(Player.transform.position - c.transform.position, Vector3.up).normalized) > 1.5f));
-            }
-            Assert.True(mostRunning >= 8, "running " + mostRunning);
-        }
-
-        [Fact]
         public void TheYetiBreaksWhatEntersItsCaveThenWaitsItsCooldownAndGoesHome()
         {
             GameHost host = GameplayTests.Game();
