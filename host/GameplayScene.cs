@@ -26,13 +26,13 @@ namespace Blockville.Host
 
             // The start island's props around the player, who starts at the centre facing +z: a
             // step ahead to jump onto, a wall to the left to walk into and hang from, a light box on
-            // a shelf to the right at hand height, and a hinged door behind.
+            // a shelf to the right at hand height, and a hinged door behind on the left.
             Placeholders.Block("Step", start, new Vector3(0f, 0.2f, 8f), new Vector3(4f, 0.4f, 3f), new Color(0.6f, 0.6f, 0.6f));
             Placeholders.Block("Climbing Wall", start, new Vector3(-8f, 2f, 0f), new Vector3(1f, 4f, 6f), new Color(0.55f, 0.5f, 0.45f));
             Placeholders.Block("Shelf", start, new Vector3(3f, 0.5f, 0f), new Vector3(2f, 1f, 2f), new Color(0.45f, 0.35f, 0.25f));
             GameObject box = Placeholders.Block("Light Box", start, new Vector3(3f, 1.4f, 0f), new Vector3(0.8f, 0.8f, 0.8f), new Color(0.85f, 0.6f, 0.3f));
             box.AddComponent<Rigidbody>().mass = 5f;
-            Placeholders.HingedDoor("Start Door", start, new Vector3(0f, 1.15f, -6f), 0f, -100f, 100f);
+            Placeholders.HingedDoor("Start Door", start, new Vector3(-4f, 1.15f, -6f), 0f, -100f, 100f);
 
             foreach (Vector3 spot in new[] { new Vector3(10f, 0.05f, 12f), new Vector3(12f, 0.05f, 10f) })
             {
@@ -79,6 +79,7 @@ namespace Blockville.Host
             };
             systems.SetActive(true);
             Creatures();
+            Vehicles(start);
 
             NaturalNPCPopulation.Resident Resident(string character, string location, string island, Vector3 localPosition) => new NaturalNPCPopulation.Resident
             {
@@ -142,6 +143,98 @@ namespace Blockville.Host
             Place(Placeholders.SquishCube("Floating Island Squish Cube"), new Vector3(84f, 18.05f, 74f), 0f);
             Place(Placeholders.VoidJelly("Floating Island Void Jelly"), new Vector3(96f, 21f, 86f), 0f);
             Place(Placeholders.Bob("Rare BOB"), new Vector3(15f, 0f, 15f), 0f);
+        }
+
+        /// <summary>
+        /// The vehicles, the ocean and the street props: a car in its garage on the start island
+        /// with a snowman on its road and a witness of the two; the ocean all round below the
+        /// islands; a boat at a dock off the start island's south edge; a trolley on a rail along
+        /// the island's east side; and a plane on the floating island's runway.
+        /// </summary>
+        static void Vehicles(Transform start)
+        {
+            Color wall = new Color(0.7f, 0.68f, 0.62f);
+            Placeholders.Block("Garage West Wall", start, new Vector3(-14f, 1.5f, -14f), new Vector3(0.4f, 3f, 7f), wall);
+            Placeholders.Block("Garage East Wall", start, new Vector3(-10f, 1.5f, -14f), new Vector3(0.4f, 3f, 7f), wall);
+            Placeholders.Block("Garage Back Wall", start, new Vector3(-12f, 1.5f, -17.5f), new Vector3(4.4f, 3f, 0.4f), wall);
+            Placeholders.Block("Garage Roof", start, new Vector3(-12f, 3.1f, -14f), new Vector3(4.4f, 0.2f, 7.4f), wall);
+            GameObject door = Placeholders.Block("Garage Door", start, new Vector3(-12f, 1.4f, -10.5f), new Vector3(3.6f, 2.8f, 0.2f), new Color(0.8f, 0.3f, 0.2f));
+            door.AddComponent<AutomaticGarageDoor>();
+
+            GameObject carObject = Placeholders.Body("Red Car", new Vector3(-12f, 0.56f, -14f), new Vector3(1.9f, 1.1f, 3.6f), new Color(0.85f, 0.1f, 0.1f));
+            carObject.AddComponent<Rigidbody>().mass = 900f;
+            DriveableCar car = carObject.AddComponent<DriveableCar>();
+            carObject.AddComponent<CarImpactBreaker>();
+            carObject.SetActive(true);
+
+            BreakableStreetProp snowman = new GameObject("Snowman").AddComponent<BreakableStreetProp>();
+            snowman.transform.SetParent(start, false);
+            snowman.transform.position = new Vector3(-12f, 0f, 2f);
+            snowman.gameObject.AddComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
+            snowman.GetComponent<BoxCollider>().size = new Vector3(1.2f, 1.8f, 1.2f);
+            Color snow = new Color(0.97f, 0.97f, 1f);
+            Placeholders.Part("Snowman Base", snowman.transform, new Vector3(0f, 0.4f, 0f), Vector3.one * 0.8f, snow);
+            Placeholders.Part("Snowman Middle", snowman.transform, new Vector3(0f, 1.05f, 0f), Vector3.one * 0.6f, snow);
+            Placeholders.Part("Snowman Head", snowman.transform, new Vector3(0f, 1.55f, 0f), Vector3.one * 0.4f, snow);
+            ManualDriveWitness witness = new GameObject("Manual Drive Witness").AddComponent<ManualDriveWitness>();
+            witness.car = car;
+            witness.snowman = snowman;
+
+            GameObject ocean = new GameObject("Ocean");
+            ocean.SetActive(false);
+            ocean.transform.position = new Vector3(0f, -17.75f, 0f);
+            OceanWaterPhysics water = ocean.AddComponent<OceanWaterPhysics>();
+            ocean.GetComponent<BoxCollider>().size = new Vector3(600f, 24.5f, 600f);
+            Placeholders.Part("Ocean Surface", ocean.transform, new Vector3(0f, 12.25f, 0f), new Vector3(600f, 0.01f, 600f), new Color(0.1f, 0.35f, 0.7f));
+            Placeholders.Part("Ocean Bottom", ocean.transform, new Vector3(0f, -12.25f, 0f), new Vector3(600f, 0.01f, 600f), new Color(0.05f, 0.1f, 0.2f));
+            ocean.SetActive(true);
+
+            Placeholders.Block("Boat Dock", start, new Vector3(0f, -5.3f, -25f), new Vector3(4f, 1f, 10f), new Color(0.5f, 0.35f, 0.2f));
+            GameObject boatObject = new GameObject("Boat");
+            boatObject.SetActive(false);
+            boatObject.transform.position = new Vector3(4.4f, -5.35f, -26f);
+            boatObject.AddComponent<DriveableBoat>();
+            boatObject.GetComponent<BoxCollider>().size = new Vector3(2.4f, 0.8f, 5f);
+            Placeholders.Part("Hull", boatObject.transform, Vector3.zero, new Vector3(2.4f, 0.8f, 5f), new Color(0.95f, 0.95f, 0.9f));
+            boatObject.GetComponent<DriveableBoat>().propeller = Placeholders.Part("Boat Propeller", boatObject.transform, new Vector3(0f, -0.3f, -2.6f), new Vector3(0.6f, 0.6f, 0.1f), Color.black).transform;
+            boatObject.AddComponent<BoatRuntimeVerifier>();
+            boatObject.SetActive(true);
+
+            Transform rail = new GameObject("Mine Rail").transform;
+            rail.position = new Vector3(16f, 0f, 0f);
+            Placeholders.Part("Rail Track", rail, new Vector3(0f, 0.02f, 0f), new Vector3(1.2f, 0.04f, 30f), new Color(0.3f, 0.3f, 0.3f));
+            GameObject trolley = Placeholders.Body("Mine Trolley", new Vector3(16f, 0.45f, 0f), new Vector3(1.2f, 0.8f, 1.8f), new Color(0.45f, 0.3f, 0.2f));
+            trolley.transform.SetParent(rail, true);
+            trolley.AddComponent<Rigidbody>();
+            DriveableMinecart minecart = trolley.AddComponent<DriveableMinecart>();
+            minecart.rideable = true;
+            minecart.railMinimumZ = -14f;
+            minecart.railMaximumZ = 14f;
+            minecart.seat = new GameObject("Trolley Seat").transform;
+            minecart.seat.SetParent(trolley.transform, false);
+            minecart.seat.localPosition = new Vector3(0f, 0.3f, 0f);
+            trolley.SetActive(true);
+
+            Transform floating = GameObject.Find("Floating Island").transform;
+            Placeholders.Block("Plane Runway", floating, new Vector3(90f, 18.1f, 70f), new Vector3(30f, 0.2f, 6f), new Color(0.25f, 0.25f, 0.28f));
+            GameObject planeObject = new GameObject("Plane");
+            planeObject.SetActive(false);
+            planeObject.transform.position = new Vector3(79f, 18.95f, 70f);
+            FlyablePlane plane = planeObject.AddComponent<FlyablePlane>();
+            planeObject.GetComponent<BoxCollider>().size = new Vector3(5f, 1.5f, 4f);
+            plane.planeVisual = new GameObject("Plane Visual").transform;
+            plane.planeVisual.SetParent(planeObject.transform, false);
+            Color paint = new Color(0.9f, 0.75f, 0.2f);
+            Placeholders.Part("Fuselage", plane.planeVisual, Vector3.zero, new Vector3(1f, 1f, 4f), paint);
+            Placeholders.Part("Wings", plane.planeVisual, new Vector3(0f, 0.2f, 0.3f), new Vector3(5f, 0.1f, 1f), paint);
+            plane.propeller = Placeholders.Part("Plane Propeller", plane.planeVisual, new Vector3(0f, 0f, 2.05f), new Vector3(1.4f, 0.15f, 0.05f), Color.black).transform;
+            plane.seat = new GameObject("Pilot Seat").transform;
+            plane.seat.SetParent(plane.planeVisual, false);
+            plane.seat.localPosition = new Vector3(0f, 0.2f, 0.4f);
+            plane.rearSeat = new GameObject("Rear Seat").transform;
+            plane.rearSeat.SetParent(plane.planeVisual, false);
+            plane.rearSeat.localPosition = new Vector3(0f, 0.2f, -0.8f);
+            planeObject.SetActive(true);
         }
 
         static void Place(Component creature, Vector3 position, float yaw)

@@ -43,6 +43,19 @@ namespace Blockville.Host
         }
 
         /// <summary>
+        /// A body for a vehicle: an unscaled root (so riders on its seats keep their size) with a box
+        /// collider of that size and its cube inside. It comes inactive for its scripts to be set up.
+        /// </summary>
+        public static GameObject Body(string name, Vector3 position, Vector3 size, Color color)
+        {
+            GameObject root = Inactive(name);
+            root.transform.position = position;
+            root.AddComponent<BoxCollider>().size = size;
+            Part(name + " Mesh", root.transform, Vector3.zero, size, color);
+            return root;
+        }
+
+        /// <summary>
         /// A humanoid about 1.9 units tall with its feet at the pivot, modelled as the game's
         /// characters are: facing -z (so it stands turned half round to face +z), each part a
         /// pivot at a tenth scale (shoulders and hips for the limbs) holding its cube, so an arm's

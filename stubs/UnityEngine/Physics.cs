@@ -519,16 +519,22 @@ namespace UnityEngine
                     normal[axis] = a.center[axis] < b.center[axis] ? -1f : 1f;
                     if (depth > 1E-04f)
                     {
-                        body.transform.position += normal * depth;
+                        // Against another moving body the push and the stop are shared by mass, as
+                        // in an inelastic hit; against anything else this body gives way alone.
+                        bool shared = otherBody != null && !otherBody.isKinematic;
+                        float share = shared ? otherBody.mass / Math.Max(1E-04f, body.mass + otherBody.mass) : 1f;
+                        body.transform.position += normal * (depth * share);
+                        if (shared) otherBody.transform.position -= normal * (depth * (1f - share));
                         Vector3 v = body.linearVelocity;
                         float into = Vector3.Dot(v - otherVelocity, normal);
                         if (into < 0f)
                         {
                             // The push stops motion into the face; Coulomb friction (0.6, Unity's
                             // default) slows the sliding by at most 0.6 of that change.
-                            v -= normal * into;
+                            v -= normal * (into * share);
+                            if (shared) otherBody.linearVelocity += normal * (into * (1f - share));
                             Vector3 along = Vector3.ProjectOnPlane(v - otherVelocity, normal);
-                            float slow = Math.Min(along.magnitude, 0.6f * -into);
+                            float slow = Math.Min(along.magnitude, 0.6f * -into * share);
                             if (slow > 0f) v -= along.normalized * slow;
                             body.linearVelocity = v;
                             body.angularVelocity *= 0.95f;

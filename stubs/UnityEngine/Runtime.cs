@@ -29,11 +29,13 @@ namespace UnityEngine
 
         internal static void BeginFixedStep() => fixedTime += fixedDeltaTime;
 
+        /// <summary>
+        /// A new start within one process is a scene load in the same session: the clocks run on
+        /// (the game's static timers count on it) and the time scale is back to one.
+        /// </summary>
         internal static void Reset()
         {
-            scaledTime = fixedTime = unscaled = 0f;
             m_TimeScale = 1f;
-            frameCount = 0;
             fixedDeltaTime = 0.02f;
         }
     }

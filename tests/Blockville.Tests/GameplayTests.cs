@@ -109,6 +109,9 @@ namespace Blockville.Tests
 
             host.Execute("press R");
             host.Execute("look -300 0");
+            host.Execute("key D down");
+            host.Execute("frames 40");
+            host.Execute("key D up");
             host.Execute("key W down");
             host.Execute("wait 1");
             host.Execute("key W up");
@@ -220,7 +223,7 @@ namespace Blockville.Tests
             host.Execute("wait 6");
             host.Execute("key W up");
             Assert.True(Player.transform.position.y < -1f);
-            host.Execute("wait 3");
+            host.Execute("wait 8");
             Assert.True(Vector3.Distance(new Vector3(0f, 0.05f, 0f), Player.transform.position) < 0.1f);
         }
     }

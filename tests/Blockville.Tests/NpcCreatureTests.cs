@@ -12,7 +12,7 @@ namespace Blockville.Tests
         static T Find<T>(string name) where T : Component => StandInEngine.FindByName(name).GetComponent<T>();
 
         /// <summary>Sets the player down somewhere, as the game's own travel does.</summary>
-        static void Put(GameHost host, Vector3 place)
+        internal static void Put(GameHost host, Vector3 place)
         {
             CharacterController controller = Player.GetComponent<CharacterController>();
             controller.enabled = false;
@@ -102,13 +102,13 @@ namespace Blockville.Tests
             NPCSpawner spawner = Object.FindAnyObjectByType<NPCSpawner>();
             CharacterSelectionMenu menu = Object.FindAnyObjectByType<CharacterSelectionMenu>();
             Transform zombieLook = menu.options.First(option => option.displayName == "Zombie").template;
-            Put(host, new Vector3(-14f, 0.05f, -14f));
-            spawner.SpawnNPCAt(zombieLook, "Zombie", new Vector3(-12f, 0.05f, -12f), Quaternion.identity, null);
+            Put(host, new Vector3(-16f, 0.05f, 12f));
+            spawner.SpawnNPCAt(zombieLook, "Zombie", new Vector3(-14f, 0.05f, 14f), Quaternion.identity, null);
             host.Execute("wait 3");
             Assert.True(Player.BreakCount >= 1);
             host.Execute("press R");
             GameplayTests.Become(host, "Zombie");
-            Put(host, new Vector3(-14f, 0.05f, -14f));
+            Put(host, new Vector3(-16f, 0.05f, 12f));
             int breaks = Player.BreakCount;
             host.Execute("key W down");
             host.Execute("key W up");
