@@ -81,6 +81,12 @@ namespace Blockville.Host
             Creatures();
             Vehicles(start);
 
+            GameObject overview = new GameObject("Mountain Overview Camera");
+            overview.SetActive(false);
+            overview.AddComponent<Camera>().farClipPlane = 2000f;
+            overview.AddComponent<MountainOrbitCamera>().target = GameObject.Find("Snowy Tundra Island").transform;
+            overview.SetActive(true);
+
             NaturalNPCPopulation.Resident Resident(string character, string location, string island, Vector3 localPosition) => new NaturalNPCPopulation.Resident
             {
                 characterName = character,

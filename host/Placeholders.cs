@@ -58,14 +58,16 @@ namespace Blockville.Host
         /// <summary>
         /// A humanoid about 1.9 units tall with its feet at the pivot, modelled as the game's
         /// characters are: facing -z (so it stands turned half round to face +z), each part a
-        /// pivot at a tenth scale (shoulders and hips for the limbs) holding its cube, so an arm's
-        /// grip at (∓0.5, -6.5, 0) sits at the hand. Parts: Body, Head, L_Arm, R_Arm, L_Leg, R_Leg.
+        /// pivot (shoulders and hips for the limbs) holding its cube, at a tenth scale so an arm's
+        /// grip at (∓0.5, -6.5, 0) sits at the hand, or at another scale where a script sets the
+        /// limbs' scale itself. Parts: Body, Head, L_Arm, R_Arm, L_Leg, R_Leg.
         /// </summary>
-        public static GameObject Humanoid(string name, Color color = default)
+        public static GameObject Humanoid(string name, Color color = default, float partScale = 0.1f)
         {
             GameObject root = new GameObject(name);
             Transform t = root.transform;
             t.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            limbScale = partScale;
             Color skin = new Color(0.96f, 0.8f, 0.66f), legs = new Color(0.2f, 0.22f, 0.3f);
             Limb("Body", t, new Vector3(0f, 1.1f, 0f), Vector3.zero, new Vector3(6f, 7f, 3.5f), color);
             Limb("Head", t, new Vector3(0f, 1.45f, 0f), new Vector3(0f, 2.25f, 0f), Vector3.one * 4.5f, skin);
@@ -76,13 +78,15 @@ namespace Blockville.Host
             return root;
         }
 
+        static float limbScale;
+
         static void Limb(string name, Transform parent, Vector3 pivot, Vector3 meshOffset, Vector3 meshSize, Color color)
         {
             Transform limb = new GameObject(name).transform;
             limb.SetParent(parent, false);
             limb.localPosition = pivot;
-            limb.localScale = Vector3.one * 0.1f;
-            Part(name + " Mesh", limb, meshOffset, meshSize, color);
+            limb.localScale = Vector3.one * limbScale;
+            Part(name + " Mesh", limb, meshOffset * (0.1f / limbScale), meshSize * (0.1f / limbScale), color);
         }
 
         /// <summary>

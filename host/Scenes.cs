@@ -11,6 +11,7 @@ namespace Blockville.Host
             StandInEngine.RegisterScene(GameHost.FirstScene, Startup);
             StandInEngine.RegisterScene(SolsarixModsStartup.MainMenuScene, MainMenu);
             StandInEngine.RegisterScene(MainMenuChaosDirector.GameplaySceneName, GameplayScene.Build);
+            StandInEngine.RegisterScene(InteriorsScene.Name, InteriorsScene.Build);
         }
 
         /// <summary>The intro: SolsarixModsStartup with a placeholder Cynetra prefab and a blank logo.</summary>
