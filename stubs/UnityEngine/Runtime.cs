@@ -129,9 +129,10 @@ namespace UnityEngine
             Values.TryGetValue(key, out string text) && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue) =>
             Values.TryGetValue(key, out string text) && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
+        public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out string text) ? text : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
         public static void SetFloat(string key, float value) => Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
+        public static void SetString(string key, string value) => Values[key] = (value ?? "").Replace('\n', ' ');
 
         public static void Save()
         {
