@@ -9,15 +9,16 @@ namespace UnityEngine
     /// <summary>Simulated time: 60 frames per second, never the wall clock.</summary>
     public static class Time
     {
-        static float scaledTime, fixedTime, unscaled, m_TimeScale = 1f;
+        static double scaledTime, fixedTime, unscaled;
+        static float m_TimeScale = 1f;
 
         public static float timeScale { get => m_TimeScale; set => m_TimeScale = Math.Max(0f, value); }
         public static float unscaledDeltaTime => StandInEngine.FrameTime;
         public static float deltaTime => StandInEngine.InFixedStep ? fixedDeltaTime : StandInEngine.FrameTime * m_TimeScale;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float time => StandInEngine.InFixedStep ? fixedTime : scaledTime;
-        public static float unscaledTime => unscaled;
-        public static float realtimeSinceStartup => unscaled;
+        public static float time => (float)(StandInEngine.InFixedStep ? fixedTime : scaledTime);
+        public static float unscaledTime => (float)unscaled;
+        public static float realtimeSinceStartup => (float)unscaled;
         public static int frameCount { get; private set; }
 
         internal static void BeginFrame()
@@ -31,10 +32,13 @@ namespace UnityEngine
 
         /// <summary>
         /// A new start within one process is a scene load in the same session: the clocks run on
-        /// (the game's static timers count on it) and the time scale is back to one.
+        /// (the game's static timers count on it), from the next whole thousand seconds so that a
+        /// start does not depend on how long the one before ran (the first start is at zero), and
+        /// the time scale is back to one.
         /// </summary>
         internal static void Reset()
         {
+            if (frameCount > 0) scaledTime = fixedTime = unscaled = (Math.Floor(Math.Max(scaledTime, unscaled) / 1000.0) + 1.0) * 1000.0;
             m_TimeScale = 1f;
             fixedDeltaTime = 0.02f;
         }
