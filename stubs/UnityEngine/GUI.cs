@@ -13,7 +13,6 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new Event { type = EventType.Layout };
         public EventType type { get; internal set; }
         public KeyCode keyCode { get; internal set; }
-        public Vector2 mousePosition { get; internal set; }
         public void Use() => type = EventType.Used;
     }
 
@@ -32,7 +31,7 @@ namespace UnityEngine
 
     public sealed class GUIStyle
     {
-        public GUIStyle() { }
+        internal GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
@@ -63,9 +62,7 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text;
-        public GUIContent() { text = ""; }
-        public GUIContent(string text) { this.text = text ?? ""; }
-        public static GUIContent none => new GUIContent();
+        public static GUIContent none => new GUIContent { text = "" };
     }
 
     public class GUI
@@ -81,7 +78,6 @@ namespace UnityEngine
         public static void Box(Rect position, string text, GUIStyle style) => Record("box", position, text);
         public static void Box(Rect position, string text) => Record("box", position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text);
-        public static void Label(Rect position, string text) => Record("label", position, text);
         public static void DrawTexture(Rect position, Texture image) => Record("texture", position, image != null ? "[" + image.name + "]" : "");
 
         /// <summary>True on the pass where the left mouse button is let go inside the rect after it went down inside it.</summary>
@@ -94,8 +90,6 @@ namespace UnityEngine
             Event.current.Use();
             return true;
         }
-
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
 
         static Rect ToScreen(Rect rect)
         {

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
@@ -32,16 +31,11 @@ namespace UnityEngine
             {
                 case "Mouse X": return mouseDelta.x * 0.1f;
                 case "Mouse Y": return mouseDelta.y * 0.1f;
-                case "Mouse ScrollWheel": return scroll.y * 0.1f;
-                case "Horizontal": return (Held(KeyCode.D, KeyCode.RightArrow) ? 1f : 0f) - (Held(KeyCode.A, KeyCode.LeftArrow) ? 1f : 0f);
-                case "Vertical": return (Held(KeyCode.W, KeyCode.UpArrow) ? 1f : 0f) - (Held(KeyCode.S, KeyCode.DownArrow) ? 1f : 0f);
                 default: throw new ArgumentException("Input Axis " + axisName + " is not setup.");
             }
         }
 
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-
-        static bool Held(KeyCode a, KeyCode b) => held.Contains(a) || held.Contains(b);
 
         internal static IEnumerable<KeyCode> KeysDownThisFrame => down;
         internal static Vector2 MouseDelta => mouseDelta;
@@ -63,8 +57,8 @@ namespace UnityEngine
 
         /// <summary>Screen pixels with the origin at the top left, as the screen list gives them.</summary>
         public static void SetMousePosition(float x, float yFromTop) => m_MousePosition = new Vector3(x, Screen.height - yFromTop, 0f);
-        public static void AddMouseDelta(float dx, float dy) => mouseDelta += new Vector2(dx, dy);
-        public static void AddScroll(float amount) => scroll += new Vector2(0f, amount);
+        public static void AddMouseDelta(float dx, float dy) => mouseDelta = new Vector2(mouseDelta.x + dx, mouseDelta.y + dy);
+        public static void AddScroll(float amount) => scroll = new Vector2(0f, scroll.y + amount);
         public static void AddText(string text) => typed += text;
 
         internal static void EndFrame()
@@ -104,21 +98,19 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        readonly Func<bool> pressed, pressedThisFrame, releasedThisFrame;
-        internal ButtonControl(Func<bool> pressed, Func<bool> pressedThisFrame, Func<bool> releasedThisFrame) : base(() => pressed() ? 1f : 0f)
+        readonly Func<bool> pressed, pressedThisFrame;
+        internal ButtonControl(Func<bool> pressed, Func<bool> pressedThisFrame) : base(() => pressed() ? 1f : 0f)
         {
             this.pressed = pressed;
             this.pressedThisFrame = pressedThisFrame;
-            this.releasedThisFrame = releasedThisFrame;
         }
         public bool isPressed => pressed();
         public bool wasPressedThisFrame => pressedThisFrame();
-        public bool wasReleasedThisFrame => releasedThisFrame();
     }
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(KeyCode key) : base(() => Input.GetKey(key), () => Input.GetKeyDown(key), () => Input.GetKeyUp(key)) { }
+        internal KeyControl(KeyCode key) : base(() => Input.GetKey(key), () => Input.GetKeyDown(key)) { }
     }
 
     public class Vector2Control : InputControl<Vector2>
@@ -203,11 +195,11 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; } = new KeyControl(KeyCode.Mouse1);
     }
 
-    /// <summary>A pad the host added; buttons by name: South (A), East (B), West (X), North (Y), Start, Select, LB, RB, LT, RT, Up, Down, Left, Right.</summary>
+    /// <summary>A pad the host added; buttons by name: South (A), East (B), West (X), North (Y), Start, LT, RT, Up, Down, Left, Right.</summary>
     public class Gamepad : InputDevice
     {
         static readonly List<Gamepad> pads = new List<Gamepad>();
-        readonly HashSet<string> held = new HashSet<string>(), down = new HashSet<string>(), up = new HashSet<string>();
+        readonly HashSet<string> held = new HashSet<string>(), down = new HashSet<string>();
         Vector2 left, right;
 
         public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(pads.ToArray());
@@ -215,23 +207,20 @@ namespace UnityEngine.InputSystem
         Gamepad()
         {
             buttonSouth = Button("South"); buttonEast = Button("East"); buttonWest = Button("West"); buttonNorth = Button("North");
-            startButton = Button("Start"); selectButton = Button("Select");
-            leftShoulder = Button("LB"); rightShoulder = Button("RB"); leftTrigger = Button("LT"); rightTrigger = Button("RT");
+            startButton = Button("Start");
+            leftTrigger = Button("LT"); rightTrigger = Button("RT");
             dpad = new DpadControl(Button("Up"), Button("Down"), Button("Left"), Button("Right"));
             leftStick = new StickControl(() => left);
             rightStick = new StickControl(() => right);
         }
 
-        ButtonControl Button(string name) => new ButtonControl(() => held.Contains(name), () => down.Contains(name), () => up.Contains(name));
+        ButtonControl Button(string name) => new ButtonControl(() => held.Contains(name), () => down.Contains(name));
 
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
         public ButtonControl buttonWest { get; }
         public ButtonControl buttonNorth { get; }
         public ButtonControl startButton { get; }
-        public ButtonControl selectButton { get; }
-        public ButtonControl leftShoulder { get; }
-        public ButtonControl rightShoulder { get; }
         public ButtonControl leftTrigger { get; }
         public ButtonControl rightTrigger { get; }
         public DpadControl dpad { get; }
@@ -250,7 +239,7 @@ namespace UnityEngine.InputSystem
         static readonly Dictionary<string, string> aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["A"] = "South", ["B"] = "East", ["X"] = "West", ["Y"] = "North", ["South"] = "South", ["East"] = "East", ["West"] = "West", ["North"] = "North",
-            ["Start"] = "Start", ["Select"] = "Select", ["LB"] = "LB", ["RB"] = "RB", ["LT"] = "LT", ["RT"] = "RT",
+            ["Start"] = "Start", ["LT"] = "LT", ["RT"] = "RT",
             ["Up"] = "Up", ["Down"] = "Down", ["Left"] = "Left", ["Right"] = "Right",
         };
 
@@ -259,7 +248,7 @@ namespace UnityEngine.InputSystem
             if (!aliases.TryGetValue(name, out string button)) throw new ArgumentException("unknown pad button " + name);
             if (pressed == held.Contains(button)) return;
             if (pressed) { held.Add(button); down.Add(button); }
-            else { held.Remove(button); up.Add(button); }
+            else held.Remove(button);
         }
 
         public void SetStick(bool leftSide, Vector2 value)
@@ -269,7 +258,7 @@ namespace UnityEngine.InputSystem
 
         internal static void EndFrame()
         {
-            foreach (Gamepad pad in pads) { pad.down.Clear(); pad.up.Clear(); }
+            foreach (Gamepad pad in pads) pad.down.Clear();
         }
 
         internal static void RemoveAll() => pads.Clear();

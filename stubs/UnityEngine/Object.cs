@@ -19,7 +19,6 @@ namespace UnityEngine
         readonly int instanceId = --lastInstanceId;
 
         internal static void ResetInstanceIds() => lastInstanceId = 0;
-        public int GetInstanceID() => instanceId;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
@@ -50,7 +49,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, position, rotation);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => StandInEngine.FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
@@ -69,8 +67,6 @@ namespace UnityEngine
         internal bool isAsset;
         internal bool constructing;
         readonly Transform m_Transform;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -268,7 +264,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public readonly Type[] Types;
+        internal readonly Type[] Types;
         public RequireComponent(Type requiredComponent) { Types = new[] { requiredComponent }; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { Types = new[] { requiredComponent, requiredComponent2 }; }
     }

@@ -57,7 +57,7 @@ namespace UnityEngine
         public Vector3 center = Vector3.zero;
         public float radius = 0.5f;
         public float height = 2f;
-        public int direction = 1;
+        internal int direction = 1;
         internal override Bounds LocalBox
         {
             get
@@ -74,20 +74,12 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody { get; internal set; }
         public Vector3 relativeVelocity { get; internal set; }
-        public GameObject gameObject => collider.gameObject;
-        public Transform transform => collider.transform;
     }
 
     public class ControllerColliderHit
     {
-        public CharacterController controller { get; internal set; }
         public Collider collider { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public Vector3 moveDirection { get; internal set; }
-        public Rigidbody rigidbody => collider.attachedRigidbody;
-        public GameObject gameObject => collider.gameObject;
-        public Transform transform => collider.transform;
     }
 
     public struct RaycastHit
@@ -128,7 +120,6 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
         public void AddForce(Vector3 f, ForceMode mode)
         {
             switch (mode)
@@ -171,7 +162,7 @@ namespace UnityEngine
     }
 
     public struct JointSpring { public float spring, damper, targetPosition; }
-    public struct JointLimits { public float min, max, bounciness; }
+    public struct JointLimits { public float min, max; }
     public struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
     public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
 
@@ -213,7 +204,6 @@ namespace UnityEngine
         [NonSerialized] Vector3 worldAxis;
 
         public float angle => m_Angle;
-        public float velocity { get; private set; }
 
         internal override void Apply(Rigidbody body, float dt)
         {
@@ -233,7 +223,6 @@ namespace UnityEngine
                 if (m_Angle < limits.min) { m_Angle = limits.min; spin = Math.Max(0f, spin); }
                 if (m_Angle > limits.max) { m_Angle = limits.max; spin = Math.Min(0f, spin); }
             }
-            velocity = spin * Mathf.Rad2Deg;
             body.angularVelocity = worldAxis * spin;
             body.linearVelocity = Vector3.zero;
             body.transform.rotation = Quaternion.AxisAngle(worldAxis, m_Angle) * restRotation;
@@ -290,7 +279,6 @@ namespace UnityEngine
         static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
         static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
 
-        public const int DefaultRaycastLayers = ~(1 << 2);
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         internal static void Reset()
@@ -601,8 +589,7 @@ namespace UnityEngine
             normal[axis] = distance > 0f ? -1f : 1f;
             hits.Add(new ControllerColliderHit
             {
-                controller = controller, collider = blocker, normal = normal,
-                point = blocker.bounds.ClosestPoint(controller.bounds.center), moveDirection = motion.normalized,
+                collider = blocker, normal = normal,
             });
             return axis != 1 ? CollisionFlags.Sides : distance < 0f ? CollisionFlags.Below : CollisionFlags.Above;
         }
@@ -614,8 +601,6 @@ namespace UnityEngine
         public float radius = 0.5f;
         public float height = 2f;
         public float stepOffset = 0.3f;
-        public float slopeLimit = 45f;
-        public float skinWidth = 0.08f;
         public bool detectCollisions = true;
         [NonSerialized] bool grounded;
         [NonSerialized] Vector3 m_Velocity;

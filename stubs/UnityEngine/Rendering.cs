@@ -10,7 +10,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
+        internal float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
         public bool orthographic;
         public float orthographicSize = 5f;
@@ -117,7 +117,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -150,7 +149,6 @@ namespace UnityEngine
             }
             set => m_Materials = (Material[])value.Clone();
         }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
 
         /// <summary>The mesh's bounds in world space: the AABB of its box after the transform.</summary>
         public virtual Bounds bounds
@@ -181,7 +179,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
 
         public override Bounds bounds
         {
@@ -205,7 +202,7 @@ namespace UnityEngine
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         internal Renderer owner;
 
-        public Shader shader { get; set; }
+        internal Shader shader { get; set; }
 
         public Material(Shader shader)
         {
@@ -215,7 +212,7 @@ namespace UnityEngine
             properties["_MainTex"] = null;
         }
 
-        public Material(Material source)
+        internal Material(Material source)
         {
             shader = source.shader;
             name = source.name + " (Instance)";
@@ -230,7 +227,7 @@ namespace UnityEngine
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public Color GetColor(string name) => properties.TryGetValue(name, out object v) && v is Color c ? c : Color.clear;
         public float GetFloat(string name) => properties.TryGetValue(name, out object v) ? Convert.ToSingle(v) : 0f;
-        public void SetColor(string name, Color value) => properties[name] = value;
+        void SetColor(string name, Color value) => properties[name] = value;
         public void SetFloat(string name, float value) => properties[name] = value;
         public void SetInt(string name, int value) => properties[name] = (float)value;
     }
@@ -269,7 +266,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) pixels[y * m_Width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, m_Height - 1) * m_Width + Mathf.Clamp(x, 0, m_Width - 1)];
         public void Apply() { }
     }
 }

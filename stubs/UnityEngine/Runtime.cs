@@ -15,7 +15,7 @@ namespace UnityEngine
         public static float timeScale { get => m_TimeScale; set => m_TimeScale = Math.Max(0f, value); }
         public static float unscaledDeltaTime => StandInEngine.FrameTime;
         public static float deltaTime => StandInEngine.InFixedStep ? fixedDeltaTime : StandInEngine.FrameTime * m_TimeScale;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; private set; } = 0.02f;
         public static float time => (float)(StandInEngine.InFixedStep ? fixedTime : scaledTime);
         public static float unscaledTime => (float)unscaled;
         public static float realtimeSinceStartup => (float)unscaled;
@@ -77,7 +77,7 @@ namespace UnityEngine
     {
         static System.Random generator = new System.Random(12345);
 
-        public static void InitState(int seed) => generator = new System.Random(seed);
+        internal static void InitState(int seed) => generator = new System.Random(seed);
         public static float value => (float)generator.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
@@ -162,8 +162,7 @@ namespace UnityEngine
 
     public static class ScalableBufferManager
     {
-        public static float widthScaleFactor { get; private set; } = 1f;
-        public static float heightScaleFactor { get; private set; } = 1f;
+        internal static float widthScaleFactor = 1f, heightScaleFactor = 1f;
         public static void ResizeBuffers(float widthScale, float heightScale)
         {
             widthScaleFactor = widthScale;

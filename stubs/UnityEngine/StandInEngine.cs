@@ -51,7 +51,6 @@ namespace UnityEngine
         }
 
         public static void RegisterScene(string name, Action builder) => sceneBuilders[name] = builder;
-        public static bool HasScene(string name) => sceneBuilders.ContainsKey(name);
 
         /// <summary>Clears the world and the clocks, as a fresh start of the player.</summary>
         public static void Reset()
