@@ -271,10 +271,7 @@ namespace Blockville.Host
             root.SetActive(false);
             root.transform.position = position;
             root.tag = "Player";
-            CharacterController controller = root.AddComponent<CharacterController>();
-            controller.center = new Vector3(0f, 1f, 0f);
-            controller.height = 2f;
-            controller.radius = 0.4f;
+            Placeholders.Standing(root, 0.4f, 2f);
             Transform visual = Placeholders.Humanoid("Player Visual", new Color(0.2f, 0.45f, 0.85f)).transform;
             visual.SetParent(root.transform, false);
             Transform pivot = new GameObject("Camera Pivot").transform;

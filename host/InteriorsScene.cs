@@ -30,10 +30,7 @@ namespace Blockville.Host
             GameObject walker = new GameObject("Walker");
             walker.SetActive(false);
             walker.transform.position = new Vector3(0f, 0.05f, -4f);
-            CharacterController controller = walker.AddComponent<CharacterController>();
-            controller.center = new Vector3(0f, 0.9f, 0f);
-            controller.height = 1.8f;
-            controller.radius = 0.35f;
+            Placeholders.Standing(walker, 0.35f, 1.8f);
             Transform visual = Placeholders.Humanoid("Walker Visual", new Color(0.3f, 0.6f, 0.4f), 1f).transform;
             visual.SetParent(walker.transform, false);
             GameObject cameraObject = new GameObject("Walkthrough Camera");

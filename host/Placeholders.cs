@@ -101,6 +101,16 @@ namespace Blockville.Host
             return root;
         }
 
+        /// <summary>A character controller of that size standing on the object's pivot.</summary>
+        public static CharacterController Standing(GameObject root, float radius, float height)
+        {
+            CharacterController controller = root.AddComponent<CharacterController>();
+            controller.center = new Vector3(0f, height * 0.5f, 0f);
+            controller.radius = radius;
+            controller.height = height;
+            return controller;
+        }
+
         /// <summary>A chicken: ChaosChicken with its body and capsule, and a visual with wings, legs and feet.</summary>
         public static ChaosChicken Chicken(string name)
         {
@@ -144,10 +154,7 @@ namespace Blockville.Host
         public static YetiHunter Quadruped(string name)
         {
             GameObject root = Inactive(name);
-            CharacterController controller = root.AddComponent<CharacterController>();
-            controller.center = new Vector3(0f, 0.62f, 0f);
-            controller.radius = 0.45f;
-            controller.height = 1.24f;
+            Standing(root, 0.45f, 1.24f);
             Transform visual = new GameObject("Coyote Visual").transform;
             visual.SetParent(root.transform, false);
             visual.localScale = Vector3.one * 0.3f;
@@ -170,10 +177,7 @@ namespace Blockville.Host
         public static YetiHunter Yeti(string name)
         {
             GameObject root = Inactive(name);
-            CharacterController controller = root.AddComponent<CharacterController>();
-            controller.center = new Vector3(0f, 1.3f, 0f);
-            controller.radius = 0.7f;
-            controller.height = 2.6f;
+            Standing(root, 0.7f, 2.6f);
             Transform visual = Humanoid("Yeti Visual", new Color(0.9f, 0.93f, 0.98f)).transform;
             visual.SetParent(root.transform, false);
             visual.localScale = Vector3.one * 1.35f;
@@ -186,10 +190,7 @@ namespace Blockville.Host
         public static SquishCubeNPC SquishCube(string name)
         {
             GameObject root = Inactive(name);
-            CharacterController controller = root.AddComponent<CharacterController>();
-            controller.center = new Vector3(0f, 0.5f, 0f);
-            controller.radius = 0.5f;
-            controller.height = 1f;
+            Standing(root, 0.5f, 1f);
             SquishCubeNPC cube = root.AddComponent<SquishCubeNPC>();
             cube.visual = Part("Squish Cube Visual", root.transform, new Vector3(0f, 0.5f, 0f), Vector3.one, new Color(0.5f, 0.9f, 0.6f)).transform;
             return cube;

@@ -427,17 +427,11 @@ namespace UnityEngine
         {
             foreach (Rigidbody body in bodies.ToArray())
                 if (!body.destroyed && body.gameObject.activeInHierarchy) Integrate(body, dt);
-            foreach (Joint joint in joints.ToArray())
+            // Drives pull first; hinges then turn what they were given and pin their bodies.
+            foreach (Joint joint in joints.OrderBy(j => j is HingeJoint).ToArray())
             {
                 Rigidbody body = joint.GetComponent<Rigidbody>();
-                if (joint.destroyed || body == null || body.isKinematic || !joint.gameObject.activeInHierarchy) continue;
-                if (joint is ConfigurableJoint) joint.Apply(body, dt);
-            }
-            foreach (Joint joint in joints.ToArray())
-            {
-                Rigidbody body = joint.GetComponent<Rigidbody>();
-                if (joint.destroyed || body == null || body.isKinematic || !joint.gameObject.activeInHierarchy) continue;
-                if (joint is HingeJoint) joint.Apply(body, dt);
+                if (!joint.destroyed && body != null && !body.isKinematic && joint.gameObject.activeInHierarchy) joint.Apply(body, dt);
             }
             HashSet<(Collider, Collider)> now = new HashSet<(Collider, Collider)>();
             List<(Collider, Collider, Vector3)> events = new List<(Collider, Collider, Vector3)>();

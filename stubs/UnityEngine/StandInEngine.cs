@@ -157,24 +157,25 @@ namespace UnityEngine
                 if (Runs(behaviour)) Call(behaviour, message);
         }
 
-        internal static MethodInfo FindMessage(Type type, string message)
+        /// <summary>The script's own method of that name taking that many arguments, private ones included.</summary>
+        internal static MethodInfo FindMessage(Type type, string message, int arguments = 0)
         {
-            if (messages.TryGetValue((type, message), out MethodInfo method)) return method;
+            if (messages.TryGetValue((type, message + arguments), out MethodInfo method)) return method;
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && method == null; t = t.BaseType)
                 method = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == (message.StartsWith("OnCollision") || message == "OnControllerColliderHit" || message == "OnApplicationFocus" ? 1 : 0));
-            messages[(type, message)] = method;
+                    .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == arguments);
+            messages[(type, message + arguments)] = method;
             return method;
         }
 
         /// <summary>Calls a script message; an exception is logged and the loop goes on, as Unity does.</summary>
         internal static object Call(Behaviour target, string message, object argument = null)
         {
-            MethodInfo method = FindMessage(target.GetType(), message);
+            MethodInfo method = FindMessage(target.GetType(), message, argument == null ? 0 : 1);
             if (method == null) return null;
             try
             {
-                return method.Invoke(target, method.GetParameters().Length == 0 ? null : new[] { argument });
+                return method.Invoke(target, argument == null ? null : new[] { argument });
             }
             catch (TargetInvocationException e)
             {
