@@ -11,6 +11,15 @@ namespace Blockville.Tests
         static PrivatePlayerChat Chat => Player.GetComponent<PrivatePlayerChat>();
         static BlockyPauseMenu Pause => Object.FindAnyObjectByType<BlockyPauseMenu>();
 
+        /// <summary>A game with the pause menu open.</summary>
+        static GameHost Paused()
+        {
+            GameHost host = GameplayTests.Game();
+            host.Execute("press Escape");
+            host.Execute("frames 2");
+            return host;
+        }
+
         internal static void Say(GameHost host, string text)
         {
             host.Execute("press T");
@@ -95,9 +104,7 @@ namespace Blockville.Tests
         [Fact]
         public void EscapePausesAndTheMenuAnswersKeysAndTheMouse()
         {
-            GameHost host = GameplayTests.Game();
-            host.Execute("press Escape");
-            host.Execute("frames 2");
+            GameHost host = Paused();
             Assert.True(BlockyPauseMenu.GameplayInputLocked);
             Assert.Equal(0f, Time.timeScale);
             string screen = host.Execute("screen");
@@ -120,9 +127,7 @@ namespace Blockville.Tests
         [Fact]
         public void EveryOptionStepsAndIsKeptForTheMainMenu()
         {
-            GameHost host = GameplayTests.Game();
-            host.Execute("press Escape");
-            host.Execute("frames 2");
+            GameHost host = Paused();
             Play.Click(host, "OPTIONS");
             string[] before = BlockyPauseMenu.GetSharedOptionLabels(Player, false);
             // A click steps a setting up; one already at its top (full volume) steps down with Left.
@@ -142,9 +147,7 @@ namespace Blockville.Tests
         [Fact]
         public void ARebindingActsInPlayAndResetBringsSpaceBack()
         {
-            GameHost host = GameplayTests.Game();
-            host.Execute("press Escape");
-            host.Execute("frames 2");
+            GameHost host = Paused();
             Play.Click(host, "KEY BINDINGS");
             Play.Click(host, "JUMP  :  SPACE");
             Assert.Contains("[ PRESS KEY ]", host.Execute("screen"));
@@ -170,9 +173,7 @@ namespace Blockville.Tests
         [Fact]
         public void ChangeCharacterAndExitToTheMainMenu()
         {
-            GameHost host = GameplayTests.Game();
-            host.Execute("press Escape");
-            host.Execute("frames 2");
+            GameHost host = Paused();
             Play.Click(host, "CHANGE CHARACTER");
             Play.Click(host, "Night Glider");
             Assert.Equal("Batman Visual", Player.visual.name);

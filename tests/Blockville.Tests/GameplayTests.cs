@@ -20,6 +20,16 @@ namespace Blockville.Tests
             return host;
         }
 
+        /// <summary>A pad joins with A and starts with the character offered; the new player comes back.</summary>
+        internal static PlayerMovementTest JoinPad(GameHost host)
+        {
+            host.Execute("pad add");
+            host.Execute("pad 0 press A");
+            host.Execute("frames 3");
+            host.Execute("pad 0 press A");
+            return StandInEngine.FindByName("Controller Player 2").GetComponent<PlayerMovementTest>();
+        }
+
         /// <summary>Puts a character on the player through the selection menu's own apply.</summary>
         internal static void Become(GameHost host, string character)
         {

@@ -12,11 +12,12 @@ namespace Blockville.Tests
         static T Find<T>(string name) where T : Component => StandInEngine.FindByName(name).GetComponent<T>();
 
         /// <summary>Sets the player down somewhere, as the game's own travel does.</summary>
-        internal static void Put(GameHost host, Vector3 place)
+        internal static void Put(GameHost host, Vector3 place, PlayerMovementTest player = null)
         {
-            CharacterController controller = Player.GetComponent<CharacterController>();
+            player = player ?? Player;
+            CharacterController controller = player.GetComponent<CharacterController>();
             controller.enabled = false;
-            Player.transform.position = place;
+            player.transform.position = place;
             controller.enabled = true;
             host.Execute("frames 2");
         }
@@ -56,10 +57,7 @@ namespace Blockville.Tests
         public void APadPlayerOpensTheSpawnMenuWithDpadLeft()
         {
             GameHost host = GameplayTests.Game();
-            host.Execute("pad add");
-            host.Execute("pad 0 press A");
-            host.Execute("frames 3");
-            host.Execute("pad 0 press A");
+            GameplayTests.JoinPad(host);
             host.Execute("pad 0 press Right");
             host.Execute("type BLOCKVILLE.DEV.CYNETRA");
             host.Execute("press Return");

@@ -25,16 +25,8 @@ namespace Blockville.Tests
             Assert.True(Player.IsDriving);
             Assert.Equal("Passenger Seat 1", Player.transform.parent.name);
 
-            host.Execute("pad add");
-            host.Execute("pad 0 press A");
-            host.Execute("frames 3");
-            host.Execute("pad 0 press A");
-            PlayerMovementTest second = StandInEngine.FindByName("Controller Player 2").GetComponent<PlayerMovementTest>();
-            CharacterController controller = second.GetComponent<CharacterController>();
-            controller.enabled = false;
-            second.transform.position = new Vector3(-14.5f, 0.05f, -12f);
-            controller.enabled = true;
-            host.Execute("frames 2");
+            PlayerMovementTest second = GameplayTests.JoinPad(host);
+            NpcCreatureTests.Put(host, new Vector3(-14.5f, 0.05f, -12f), second);
             host.Execute("pad 0 press Y");
             Assert.Equal("Passenger Seat 2", second.transform.parent.name);
 
