@@ -170,7 +170,7 @@ public static class BlockvilleLanMultiplayer
         int nextPeer = 2;
         int nextSerial;
         int frame;
-        bool reachedGame;
+        bool reachedGame, ended;
         TcpListener listener;
         readonly List<Link> links = new List<Link>();
         readonly ConcurrentQueue<KeyValuePair<Link, string>> inbox = new ConcurrentQueue<KeyValuePair<Link, string>>();
@@ -232,11 +232,12 @@ public static class BlockvilleLanMultiplayer
 
         void Update()
         {
+            if (ended) return;
             while (inbox.TryDequeue(out KeyValuePair<Link, string> message))
             {
                 if (message.Value == null) Lost(message.Key);
                 else Receive(message.Key, message.Value);
-                if (this == null) return;
+                if (ended) return;
             }
             bool inGame = SceneManager.GetActiveScene().name == MainMenuChaosDirector.GameplaySceneName;
             if (inGame) reachedGame = true;
@@ -494,6 +495,16 @@ public static class BlockvilleLanMultiplayer
 
         public void End(string reason)
         {
+            if (ended) return;
+            ended = true;
+            if (session == this) session = null;
+            Debug.Log("LAN session ended: " + reason + ".");
+            Destroy(gameObject);
+        }
+
+        /// <summary>However the session goes, its connections close and the remote players leave with it.</summary>
+        void OnDestroy()
+        {
             if (listener != null) listener.Stop();
             foreach (Link link in links) link.Close();
             links.Clear();
@@ -501,8 +512,6 @@ public static class BlockvilleLanMultiplayer
                 if (proxy != null) Destroy(proxy.gameObject);
             proxies.Clear();
             if (session == this) session = null;
-            Debug.Log("LAN session ended: " + reason + ".");
-            Destroy(gameObject);
         }
     }
 
