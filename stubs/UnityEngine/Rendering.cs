@@ -128,17 +128,7 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
-        public Material material
-        {
-            get
-            {
-                // Unity hands each renderer its own copy of the shared material on first use.
-                if (m_Materials.Length == 0 || m_Materials[0] == null) m_Materials = new[] { new Material((Shader)null) };
-                else if (!m_Materials[0].instanceOf(this)) m_Materials[0] = new Material(m_Materials[0]) { owner = this };
-                return m_Materials[0];
-            }
-            set => m_Materials = new[] { value };
-        }
+        public Material material { set => m_Materials = new[] { value }; }
         public Material[] materials
         {
             get
