@@ -41,6 +41,9 @@ namespace Blockville.Host
                 chicken.gameObject.SetActive(true);
             }
 
+            // The pause menu wakes before the player, so each frame it looks at the chat before the
+            // chat takes that frame's Escape.
+            BlockyPauseMenu pause = new GameObject("Pause Menu").AddComponent<BlockyPauseMenu>();
             Transform templates = new GameObject("Character Templates").transform;
             PlayerMovementTest player = KeyboardPlayer(new Vector3(0f, 0.05f, 0f), templates);
 
@@ -62,7 +65,6 @@ namespace Blockville.Host
             split.characterSelector = selection;
             split.npcSpawner = spawner;
             selection.splitScreen = split;
-            BlockyPauseMenu pause = systems.AddComponent<BlockyPauseMenu>();
             pause.characterSelector = selection;
             pause.splitScreen = split;
             pause.npcSpawner = spawner;

@@ -308,11 +308,11 @@ public sealed class BlockyPauseMenu : MonoBehaviour
         }
         else if (index <= 2)
         {
-            // Reads both sensitivities from the reference player (defaults 3 and 170, the same as
-            // in ApplySavedSharedSettings). It then writes and saves both for every player, even
-            // when only one changed.
-            float mouse = reference != null ? reference.mouseLookSensitivity : 3f;
-            float controller = reference != null ? reference.controllerLookSensitivity : 170f;
+            // Reads both sensitivities from the reference player, or with none from the saved
+            // settings (defaults 3 and 170, as in ApplySavedSharedSettings). It then writes and
+            // saves both for every player, even when only one changed.
+            float mouse = reference != null ? reference.mouseLookSensitivity : PlayerPrefs.GetFloat("Blockville.MouseSensitivity", 3f);
+            float controller = reference != null ? reference.controllerLookSensitivity : PlayerPrefs.GetFloat("Blockville.ControllerSensitivity", 170f);
             // Mouse steps 0.25 within 0.5..8. Controller steps 10 within 60..300.
             if (index == 1) mouse = Mathf.Clamp(mouse + direction * 0.25f, 0.5f, 8f);
             else controller = Mathf.Clamp(controller + direction * 10f, 60f, 300f);
@@ -501,8 +501,8 @@ public sealed class BlockyPauseMenu : MonoBehaviour
 
     public static string[] GetSharedOptionLabels(PlayerMovementTest reference = null, bool includeBack = false)
     {
-        float mouse = reference != null ? reference.mouseLookSensitivity : 3f;
-        float controller = reference != null ? reference.controllerLookSensitivity : 170f;
+        float mouse = reference != null ? reference.mouseLookSensitivity : PlayerPrefs.GetFloat("Blockville.MouseSensitivity", 3f);
+        float controller = reference != null ? reference.controllerLookSensitivity : PlayerPrefs.GetFloat("Blockville.ControllerSensitivity", 170f);
         float renderScale = PlayerPrefs.GetFloat("Blockville.RenderScale", 1f);
         float fov = PlayerPrefs.GetFloat("Blockville.FieldOfView", 70f);
         string quality = QualitySettings.names.Length > 0 ? QualitySettings.names[Mathf.Clamp(QualitySettings.GetQualityLevel(), 0, QualitySettings.names.Length - 1)] : "DEFAULT";

@@ -97,6 +97,8 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         Gamepad gamepad = player.AssignedGamepad;
         if (!open)
         {
+            // A character choice or NPC menu disables the player while open; chat waits for it.
+            if (!player.enabled) return;
             // A keyboard player opens chat with the Chat binding and a gamepad player with d-pad
             // right. Neither path opens chat for the other device.
             bool keyboardOpen = gamepad == null && BlockvilleInputBindings.Pressed(BlockvilleInputBindings.Action.Chat);

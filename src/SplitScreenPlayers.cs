@@ -55,6 +55,8 @@ public sealed class SplitScreenPlayers : MonoBehaviour
         RefreshPlayerOneGamepadAssignment();
         if (selectingCharacter) return;
         HandleSpawnShortcuts();
+        // No join while paused: the new player's choice would start time behind the pause menu.
+        if (BlockyPauseMenu.GameplayInputLocked) return;
         foreach (Gamepad pad in Gamepad.all)
         {
             // Only one player joins per frame; the loop returns after the first join.

@@ -42,6 +42,7 @@ namespace Blockville.Tests
             host.Execute("type never sent");
             host.Execute("press Escape");
             Assert.False(Chat.IsOpen);
+            Assert.False(Pause.IsPaused);
             Assert.DoesNotContain("never sent", host.Execute("screen"));
             host.Execute("press T");
             host.Execute("press Return");
@@ -212,6 +213,30 @@ namespace Blockville.Tests
             Assert.True(Pause.IsPaused);
             host.Execute("pad 0 press Start");
             Assert.False(Pause.IsPaused);
+        }
+
+        [Fact]
+        public void DpadRightThatBrowsesAPadPlayersChoiceOpensNoChat()
+        {
+            GameHost host = GameplayTests.Game();
+            host.Execute("pad add");
+            host.Execute("pad 0 press A");
+            host.Execute("frames 3");
+            host.Execute("pad 0 press Right");
+            host.Execute("pad 0 press A");
+            Assert.False(StandInEngine.FindByName("Controller Player 2").GetComponent<PrivatePlayerChat>().IsOpen);
+        }
+
+        [Fact]
+        public void APadTakesNoJoinWhileThePauseMenuIsOpen()
+        {
+            GameHost host = Paused();
+            host.Execute("pad add");
+            host.Execute("pad 0 press A");
+            host.Execute("frames 3");
+            host.Execute("pad 0 press A");
+            Assert.Equal(0f, Time.timeScale);
+            Assert.Contains("not found", host.Execute("find Controller Player 2"));
         }
 
         [Fact]

@@ -54,6 +54,19 @@ namespace Blockville.Tests
         }
 
         [Fact]
+        public void MouseAndControllerLookStepFromTheSavedSettings()
+        {
+            GameHost host = Menu();
+            Play.Click(host, "OPTIONS");
+            Play.Click(host, "MOUSE LOOK");
+            Play.Click(host, "MOUSE LOOK");
+            Play.Click(host, "CONTROLLER LOOK");
+            string screen = host.Execute("screen");
+            Assert.Contains("MOUSE LOOK        3.50", screen);
+            Assert.Contains("CONTROLLER LOOK   180", screen);
+        }
+
+        [Fact]
         public void QuitEndsTheProgram()
         {
             GameHost host = Menu();
