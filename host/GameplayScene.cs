@@ -126,27 +126,39 @@ namespace Blockville.Host
         }
 
         /// <summary>
-        /// The creatures: the Yeti in its cave on the snowy island, the forest coyote, the sand worm,
-        /// the floating island's squish cube and void jelly, and the rare BOB.
+        /// The creatures: the Yeti in its cave on the snowy island, the forest coyote in its den, the
+        /// sand worm, the floating island's squish cube and void jelly, and the rare BOB.
         /// </summary>
         static void Creatures()
         {
             Transform snow = GameObject.Find("Snowy Tundra Island").transform;
             Color rock = new Color(0.5f, 0.52f, 0.56f);
-            // A tunnel into the island's west end: the Yeti's home at its back, the mouth 15 units
-            // away, so the guard zone (13) stays inside and a chase leaves by the mouth.
+            // A tunnel into the island's west end: the Yeti's home at its back, the mouth 18 units
+            // away (YetiHunter's own default), so the guard zone (13) stays inside and a chase
+            // that leaves by the mouth gets past the 17 units within which it turns back to it.
             Placeholders.Block("Yeti Cave Back Wall", snow, new Vector3(-97f, 5f, 0f), new Vector3(1f, 5f, 12f), rock);
-            Placeholders.Block("Yeti Cave North Wall", snow, new Vector3(-88f, 5f, 6f), new Vector3(17f, 5f, 1f), rock);
-            Placeholders.Block("Yeti Cave South Wall", snow, new Vector3(-88f, 5f, -6f), new Vector3(17f, 5f, 1f), rock);
-            Placeholders.Block("Yeti Cave Roof", snow, new Vector3(-88f, 8f, 0f), new Vector3(18f, 1f, 13f), rock);
+            Placeholders.Block("Yeti Cave North Wall", snow, new Vector3(-86.5f, 5f, 6f), new Vector3(20f, 5f, 1f), rock);
+            Placeholders.Block("Yeti Cave South Wall", snow, new Vector3(-86.5f, 5f, -6f), new Vector3(20f, 5f, 1f), rock);
+            Placeholders.Block("Yeti Cave Roof", snow, new Vector3(-86.5f, 8f, 0f), new Vector3(21f, 1f, 13f), rock);
             Transform entrance = new GameObject("Yeti Cave Entrance").transform;
             entrance.SetParent(snow, false);
-            entrance.position = new Vector3(-79f, 2.5f, 0f);
+            entrance.position = new Vector3(-76f, 2.5f, 0f);
             YetiHunter yeti = Placeholders.Yeti("Yeti");
             yeti.caveEntrance = entrance;
             Place(yeti, new Vector3(-94f, 2.55f, 0f), 90f);
 
-            Place(Placeholders.Quadruped("Forest Coyote"), new Vector3(12f, 4.05f, -118f), 0f);
+            // The coyote's den, made as the Yeti's cave: home at its back, the mouth 18 units inland.
+            Transform forest = GameObject.Find("Farm and Forest Island").transform;
+            Placeholders.Block("Coyote Den Back Wall", forest, new Vector3(12f, 6.5f, -121f), new Vector3(12f, 5f, 1f), rock);
+            Placeholders.Block("Coyote Den West Wall", forest, new Vector3(6f, 6.5f, -110.5f), new Vector3(1f, 5f, 20f), rock);
+            Placeholders.Block("Coyote Den East Wall", forest, new Vector3(18f, 6.5f, -110.5f), new Vector3(1f, 5f, 20f), rock);
+            Placeholders.Block("Coyote Den Roof", forest, new Vector3(12f, 9.5f, -110.5f), new Vector3(13f, 1f, 21f), rock);
+            Transform den = new GameObject("Coyote Den Entrance").transform;
+            den.SetParent(forest, false);
+            den.position = new Vector3(12f, 4f, -100f);
+            YetiHunter coyote = Placeholders.Quadruped("Forest Coyote");
+            coyote.caveEntrance = den;
+            Place(coyote, new Vector3(12f, 4.05f, -118f), 0f);
             Place(Placeholders.SandWorm("Sand Worm"), new Vector3(0f, 0f, 80f), 0f);
             Place(Placeholders.SquishCube("Floating Island Squish Cube"), new Vector3(84f, 18.05f, 74f), 0f);
             Place(Placeholders.VoidJelly("Floating Island Void Jelly"), new Vector3(96f, 21f, 86f), 0f);

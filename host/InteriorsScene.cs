@@ -18,7 +18,7 @@ namespace Blockville.Host
             Placeholders.Block("South Wall", room, new Vector3(0f, 1.5f, -10f), new Vector3(20f, 3f, 0.3f), plaster);
             Placeholders.Block("West Wall", room, new Vector3(-10f, 1.5f, 0f), new Vector3(0.3f, 3f, 20f), plaster);
             Placeholders.Block("East Wall", room, new Vector3(10f, 1.5f, 0f), new Vector3(0.3f, 3f, 20f), plaster);
-            Placeholders.Block("North Wall West", room, new Vector3(-5.6f, 1.5f, 10f), new Vector3(8.8f, 3f, 0.3f), plaster);
+            Placeholders.Block("North Wall West", room, new Vector3(-5f, 1.5f, 10f), new Vector3(10f, 3f, 0.3f), plaster);
             Placeholders.Block("North Wall East", room, new Vector3(5.6f, 1.5f, 10f), new Vector3(8.8f, 3f, 0.3f), plaster);
             Placeholders.HingedDoor("Front Door", room, new Vector3(0.6f, 1.15f, 10f), 0f, -100f, 100f);
 

@@ -163,7 +163,7 @@ namespace Blockville.Tests
         }
 
         [Fact]
-        public void ASeatedPlayerIsChasedButNotBrokenAndTheCoyoteHuntsOnFourLegs()
+        public void ASeatedPlayerIsChasedButNotBrokenAndTheYetiAndCoyoteFollowTargetsOutOfTheirCaves()
         {
             GameHost host = GameplayTests.Game();
             YetiHunter yeti = Find<YetiHunter>("Yeti");
@@ -174,12 +174,18 @@ namespace Blockville.Tests
             Assert.Same(Player.transform, yeti.CurrentTarget);
             Assert.True(Vector3.Distance(yeti.transform.position, Player.transform.position) < 3f);
             Assert.False(Player.IsBroken);
-            Player.SetDriving(false, null, new Vector3(0f, 0.05f, 0f));
+            // Set down outside the mouth, the player is followed out and broken there.
+            Player.SetDriving(false, null, new Vector3(-68f, 2.55f, 0f));
+            for (int i = 0; i < 420 && !Player.IsBroken; i++) host.Execute("frames 1");
+            Assert.True(Player.IsBroken && yeti.TargetsBroken == 1 && yeti.transform.position.x > -76f);
 
             YetiHunter coyote = Find<YetiHunter>("Forest Coyote");
-            Put(host, new Vector3(14f, 4.05f, -112f));
-            host.Execute("wait 3");
-            Assert.True(coyote.quadruped && coyote.TargetsBroken == 1 && Player.IsBroken);
+            for (int i = 0; i < 600 && Player.IsBroken; i++) host.Execute("frames 1");
+            Put(host, new Vector3(12f, 4.05f, -106f));
+            Assert.Same(Player.transform, coyote.CurrentTarget);
+            Put(host, new Vector3(12f, 4.05f, -92f));
+            for (int i = 0; i < 420 && !Player.IsBroken; i++) host.Execute("frames 1");
+            Assert.True(coyote.quadruped && coyote.TargetsBroken == 1 && Player.IsBroken && coyote.transform.position.z > -100f);
         }
 
         [Fact]
