@@ -176,6 +176,7 @@ public static class BlockvilleLanMultiplayer
         readonly ConcurrentQueue<KeyValuePair<Link, string>> inbox = new ConcurrentQueue<KeyValuePair<Link, string>>();
         readonly Dictionary<ulong, BlockvilleRemotePlayerProxy> proxies = new Dictionary<ulong, BlockvilleRemotePlayerProxy>();
         readonly Dictionary<int, GameObject> sharedNpcs = new Dictionary<int, GameObject>();
+        readonly Dictionary<int, string> spawnLines = new Dictionary<int, string>();
         readonly Dictionary<string, int> holders = new Dictionary<string, int>();
         NPCSpawner spawner;
 
@@ -295,6 +296,8 @@ public static class BlockvilleLanMultiplayer
                     links.Add(from);
                     from.Send("WELCOME|" + from.peer);
                     foreach (KeyValuePair<string, int> held in holders) from.Send("HOLD|" + held.Key + "|" + held.Value);
+                    // A late joiner gets the shared NPCs still alive; their poses follow as usual.
+                    foreach (KeyValuePair<int, GameObject> shared in sharedNpcs) if (shared.Value != null) from.Send(spawnLines[shared.Key]);
                     break;
                 case "WELCOME":
                     peer = int.Parse(f[1], CultureInfo.InvariantCulture);
@@ -417,8 +420,9 @@ public static class BlockvilleLanMultiplayer
         void NumberSpawn(int option, Vector3 position, float yaw)
         {
             int serial = ++nextSerial;
-            Broadcast(string.Join("|", "SPAWN", serial.ToString(CultureInfo.InvariantCulture), option.ToString(CultureInfo.InvariantCulture),
-                Number(position.x), Number(position.y), Number(position.z), Number(yaw)), null);
+            spawnLines[serial] = string.Join("|", "SPAWN", serial.ToString(CultureInfo.InvariantCulture), option.ToString(CultureInfo.InvariantCulture),
+                Number(position.x), Number(position.y), Number(position.z), Number(yaw));
+            Broadcast(spawnLines[serial], null);
             MakeShared(serial, option, position, yaw, true);
         }
 
@@ -502,7 +506,10 @@ public static class BlockvilleLanMultiplayer
             Destroy(gameObject);
         }
 
-        /// <summary>However the session goes, its connections close and the remote players leave with it.</summary>
+        /// <summary>
+        /// However the session goes, its connections close and the remote players leave with it,
+        /// and on a joiner the replicas of the host's NPCs too.
+        /// </summary>
         void OnDestroy()
         {
             if (listener != null) listener.Stop();
@@ -511,6 +518,9 @@ public static class BlockvilleLanMultiplayer
             foreach (BlockvilleRemotePlayerProxy proxy in proxies.Values)
                 if (proxy != null) Destroy(proxy.gameObject);
             proxies.Clear();
+            if (!isHost)
+                foreach (GameObject replica in sharedNpcs.Values)
+                    if (replica != null) Destroy(replica);
             if (session == this) session = null;
         }
     }

@@ -114,10 +114,17 @@ namespace Blockville.Tests
         }
 
         [Fact]
-        public void TwoGamesShowEachOthersPlayersShareSpawnsAndSeeALeaver()
+        public void TwoGamesShowEachOthersPlayersALateJoinerSeesEarlierSpawnsAndTheyGoWhenTheHostLeaves()
         {
             int port = FreePort();
             GameHost host = Host(port);
+            ChatPauseSplitTests.Say(host, "BLOCKVILLE.DEV.SYRELOR");
+            host.Execute("press P");
+            host.Execute("frames 2");
+            Play.Click(host, "NEXT >");
+            Play.Click(host, "Chicken");
+            host.Execute("press P");
+            Assert.Contains("active=yes", host.Execute("find Shared NPC 000001"));
             using (SecondGame peer = Joiner(port))
             {
                 Both(host, peer, 20);
@@ -131,24 +138,19 @@ namespace Blockville.Tests
                 Assert.True(proxy.transform.position.z > before.z + 2f);
 
                 peer.Send("find Remote Player 100");
-                peer.Sync();
-                Assert.Contains("Remote Player 100 active=yes", peer.Seen.ToString());
-
-                ChatPauseSplitTests.Say(host, "BLOCKVILLE.DEV.SYRELOR");
-                host.Execute("press P");
-                host.Execute("frames 2");
-                Play.Click(host, "NEXT >");
-                Play.Click(host, "Chicken");
-                host.Execute("press P");
-                Both(host, peer, 10);
-                Assert.Contains("active=yes", host.Execute("find Shared NPC 000001"));
                 peer.Send("find Shared NPC 000001");
                 peer.Sync();
+                Assert.Contains("Remote Player 100 active=yes", peer.Seen.ToString());
                 Assert.Contains("Shared NPC 000001 active=yes", peer.Seen.ToString());
 
-                peer.Send("quit");
-                for (int i = 0; i < 50 && proxy != null; i++) host.Execute("frames 5");
-                Assert.True(proxy == null);
+                host.Execute("press Escape");
+                Play.Click(host, "EXIT TO MAIN MENU");
+                Both(host, peer, 10);
+                peer.Send("find Remote Player 100");
+                peer.Send("find Shared NPC 000001");
+                peer.Sync();
+                Assert.Contains("Remote Player 100 not found", peer.Seen.ToString());
+                Assert.Contains("Shared NPC 000001 not found", peer.Seen.ToString());
             }
         }
 
