@@ -262,10 +262,13 @@ public sealed class BlockyPauseMenu : MonoBehaviour
 
     /// <summary>
     /// GameplayInputLocked is static and timeScale is global, so both would stay locked after this
-    /// object is destroyed mid-pause unless restored here.
+    /// object is destroyed mid-pause unless restored here. The style textures are made with
+    /// HideAndDontSave, so they are destroyed here too, or each new menu would leave five behind.
     /// </summary>
     private void OnDestroy()
     {
+        foreach (Texture2D texture in new[] { panelTexture, cyanTexture, magentaTexture, darkButtonTexture, selectedTexture })
+            if (texture != null) Destroy(texture);
         if (!IsPaused) return;
         GameplayInputLocked = false;
         Time.timeScale = previousTimeScale;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 
 // Runs when enabled on start, or deliberately requested with -blockvilleBoatVerify.
@@ -6,12 +7,12 @@ public sealed class BoatRuntimeVerifier : MonoBehaviour
 {
     public bool runOnStart;
 
-    void Start()
+    IEnumerator Start()
     {
         bool fromSession = false;
         bool fromCommand = Array.IndexOf(Environment.GetCommandLineArgs(),
             "-blockvilleBoatVerify") >= 0;
-        if (!runOnStart && !fromSession && !fromCommand) return;
+        if (!runOnStart && !fromSession && !fromCommand) yield break;
         // Forces normal time so the check runs even if the game was left paused or slowed.
         Time.timeScale = 1f;
         Debug.Log("BOAT_RUNTIME_STARTED source=" +
@@ -22,7 +23,7 @@ public sealed class BoatRuntimeVerifier : MonoBehaviour
         {
             Debug.LogError("BOAT_RUNTIME_FAILED missing boat or ocean water physics");
             Finish(false);
-            return;
+            yield break;
         }
         // Both the start position and the boat's own water level are saved, and the level is put
         // back before any result is logged, including on failure.
@@ -31,6 +32,10 @@ public sealed class BoatRuntimeVerifier : MonoBehaviour
         // Sink the hull hard enough to exercise the real collider slots.
         // These values are temporary and restored below.
         boat.waterSurfaceY = ocean.surfaceY - 1.25f;
+        // Travel and the propeller come only from a driver's throttle, so nothing is read until a
+        // driver has boarded and driven for two seconds.
+        while (!boat.HasDriver) yield return null;
+        yield return new WaitForSeconds(2f);
         // Y is zeroed so only horizontal travel counts and bobbing up and down cannot pass the
         // check.
         float moved = Vector3.Distance(new Vector3(startTransform.x, 0f, startTransform.z),

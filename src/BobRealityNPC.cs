@@ -262,55 +262,55 @@ public sealed class BobRealityNPC : MonoBehaviour
                 // abs(sin) peaks twice per sine period, giving about 2 claps per second (6.5 /
                 // pi).
                 float clap = Mathf.Abs(Mathf.Sin(t * 6.5f));
-                leftArm.localRotation = leftArmBind * Quaternion.Euler(72f * clap, 0f, -48f - 28f * clap);
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(72f * clap, 0f, 48f + 28f * clap);
+                SetR(leftArm, leftArmBind * Quaternion.Euler(72f * clap, 0f, -48f - 28f * clap));
+                SetR(rightArm, rightArmBind * Quaternion.Euler(72f * clap, 0f, 48f + 28f * clap));
                 break;
             case BobEmote.Wave:
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(0f, Mathf.Sin(t * 8f) * 24f, 145f);
-                head.localRotation = headBind * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 3f) * 5f);
+                SetR(rightArm, rightArmBind * Quaternion.Euler(0f, Mathf.Sin(t * 8f) * 24f, 145f));
+                SetR(head, headBind * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 3f) * 5f));
                 break;
             case BobEmote.Think:
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(-42f, 0f, 132f);
-                head.localRotation = headBind * Quaternion.Euler(0f, 0f, -12f + Mathf.Sin(t * 2f) * 3f);
+                SetR(rightArm, rightArmBind * Quaternion.Euler(-42f, 0f, 132f));
+                SetR(head, headBind * Quaternion.Euler(0f, 0f, -12f + Mathf.Sin(t * 2f) * 3f));
                 break;
             case BobEmote.Cheer:
-                leftArm.localRotation = leftArmBind * Quaternion.Euler(0f, 0f, -155f + Mathf.Sin(t * 5f) * 8f);
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(0f, 0f, 155f - Mathf.Sin(t * 5f) * 8f);
+                SetR(leftArm, leftArmBind * Quaternion.Euler(0f, 0f, -155f + Mathf.Sin(t * 5f) * 8f));
+                SetR(rightArm, rightArmBind * Quaternion.Euler(0f, 0f, 155f - Mathf.Sin(t * 5f) * 8f));
                 break;
             case BobEmote.Dance:
-                body.localRotation = bodyBind * Quaternion.Euler(0f, Mathf.Sin(t * 4f) * 18f, Mathf.Sin(t * 8f) * 7f);
-                leftArm.localRotation = leftArmBind * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 5f) * 65f);
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(0f, 0f, -Mathf.Sin(t * 5f) * 65f);
-                leftLeg.localRotation = leftLegBind * Quaternion.Euler(Mathf.Sin(t * 5f) * 20f, 0f, 0f);
-                rightLeg.localRotation = rightLegBind * Quaternion.Euler(-Mathf.Sin(t * 5f) * 20f, 0f, 0f);
+                SetR(body, bodyBind * Quaternion.Euler(0f, Mathf.Sin(t * 4f) * 18f, Mathf.Sin(t * 8f) * 7f));
+                SetR(leftArm, leftArmBind * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 5f) * 65f));
+                SetR(rightArm, rightArmBind * Quaternion.Euler(0f, 0f, -Mathf.Sin(t * 5f) * 65f));
+                SetR(leftLeg, leftLegBind * Quaternion.Euler(Mathf.Sin(t * 5f) * 20f, 0f, 0f));
+                SetR(rightLeg, rightLegBind * Quaternion.Euler(-Mathf.Sin(t * 5f) * 20f, 0f, 0f));
                 break;
             case BobEmote.Shrug:
-                leftArm.localRotation = leftArmBind * Quaternion.Euler(-18f, 0f, -72f + Mathf.Sin(t * 4f) * 6f);
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(-18f, 0f, 72f - Mathf.Sin(t * 4f) * 6f);
-                head.localRotation = headBind * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 2.5f) * 8f);
+                SetR(leftArm, leftArmBind * Quaternion.Euler(-18f, 0f, -72f + Mathf.Sin(t * 4f) * 6f));
+                SetR(rightArm, rightArmBind * Quaternion.Euler(-18f, 0f, 72f - Mathf.Sin(t * 4f) * 6f));
+                SetR(head, headBind * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 2.5f) * 8f));
                 break;
             case BobEmote.Point:
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(88f, 0f, 12f);
-                head.localRotation = headBind * Quaternion.Euler(0f, 18f, 0f);
+                SetR(rightArm, rightArmBind * Quaternion.Euler(88f, 0f, 12f));
+                SetR(head, headBind * Quaternion.Euler(0f, 18f, 0f));
                 break;
             case BobEmote.Bow:
                 // Maps sine to 0..1, so the body bows between 0 and 38 degrees.
                 float bow = (Mathf.Sin(t * 2.2f) + 1f) * 0.5f;
-                body.localRotation = bodyBind * Quaternion.Euler(38f * bow, 0f, 0f);
-                head.localRotation = headBind * Quaternion.Euler(18f * bow, 0f, 0f);
-                leftArm.localRotation = leftArmBind * Quaternion.Euler(-20f * bow, 0f, 0f);
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(-20f * bow, 0f, 0f);
+                SetR(body, bodyBind * Quaternion.Euler(38f * bow, 0f, 0f));
+                SetR(head, headBind * Quaternion.Euler(18f * bow, 0f, 0f));
+                SetR(leftArm, leftArmBind * Quaternion.Euler(-20f * bow, 0f, 0f));
+                SetR(rightArm, rightArmBind * Quaternion.Euler(-20f * bow, 0f, 0f));
                 break;
             case BobEmote.Laugh:
                 float laugh = Mathf.Abs(Mathf.Sin(t * 7f));
-                body.localRotation = bodyBind * Quaternion.Euler(-8f * laugh, 0f, Mathf.Sin(t * 7f) * 4f);
-                leftArm.localRotation = leftArmBind * Quaternion.Euler(55f, 0f, -38f - laugh * 16f);
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(55f, 0f, 38f + laugh * 16f);
-                head.localRotation = headBind * Quaternion.Euler(-10f * laugh, 0f, 0f);
+                SetR(body, bodyBind * Quaternion.Euler(-8f * laugh, 0f, Mathf.Sin(t * 7f) * 4f));
+                SetR(leftArm, leftArmBind * Quaternion.Euler(55f, 0f, -38f - laugh * 16f));
+                SetR(rightArm, rightArmBind * Quaternion.Euler(55f, 0f, 38f + laugh * 16f));
+                SetR(head, headBind * Quaternion.Euler(-10f * laugh, 0f, 0f));
                 break;
             case BobEmote.Salute:
-                rightArm.localRotation = rightArmBind * Quaternion.Euler(-26f, 0f, 142f + Mathf.Sin(t * 4f) * 4f);
-                head.localRotation = headBind * Quaternion.Euler(0f, 0f, -5f);
+                SetR(rightArm, rightArmBind * Quaternion.Euler(-26f, 0f, 142f + Mathf.Sin(t * 4f) * 4f));
+                SetR(head, headBind * Quaternion.Euler(0f, 0f, -5f));
                 break;
         }
     }

@@ -142,11 +142,11 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         string text = draft.Trim();
         if (IsGhostCode(text))
         {
-            // Any other form clears Cynetra, so the phrase rule in HandleTravelCommand applies only
-            // while Cynetra is active.
-            cynetraActive = false;
+            // Any other form that activates clears Cynetra, so the phrase rule in
+            // HandleTravelCommand applies only while Cynetra is active.
             if (ghostTemplate != null)
             {
+                cynetraActive = false;
                 Transform visual = Instantiate(ghostTemplate, player.transform);
                 visual.name = "Ghost Visual"; visual.gameObject.SetActive(true);
                 player.ReplaceVisual(visual, false, false, false);
@@ -158,9 +158,9 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         }
         else if (IsDummyCode(text))
         {
-            cynetraActive = false;
             if (dummyTemplate != null)
             {
+                cynetraActive = false;
                 Transform visual = Instantiate(dummyTemplate, player.transform);
                 visual.name = "Crash Test Dummy Visual"; visual.gameObject.SetActive(true);
                 player.SetFlying(false);
@@ -172,9 +172,9 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         }
         else if (IsSyrelorCode(text))
         {
-            cynetraActive = false;
             if (syrelorTemplate != null)
             {
+                cynetraActive = false;
                 Transform visual = Instantiate(syrelorTemplate, player.transform);
                 visual.name = "Syrelor Visual"; visual.gameObject.SetActive(true);
                 player.SetFlying(false);

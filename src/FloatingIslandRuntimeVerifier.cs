@@ -35,6 +35,11 @@ public sealed class FloatingIslandRuntimeVerifier : MonoBehaviour
         plane.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
         // Sync again so physics starts from the moved position.
         Physics.SyncTransforms();
+        // The plane has power only from its pilot's forward input, so the first player boards as
+        // pilot; the forward input (W or the left stick) is held while this runs.
+        var pilot = FindAnyObjectByType<PlayerMovementTest>();
+        if (pilot != null) pilot.transform.position = plane.transform.position;
+        if (pilot == null || !plane.TryBoard(pilot)) Fail("no player could board the plane as pilot");
 
         float startX = plane.transform.position.x;
         float startY = plane.transform.position.y;

@@ -851,6 +851,8 @@ public sealed class MainMenuChaosDirector : MonoBehaviour
             yield return null;
         }
         yield return ExitOpposite(new[] { spider }, new[] { direction }, 11f);
+        // Cleanup destroys the webs with the spider, but not the materials MakeWeb made for them.
+        Destroy(leftWeb.sharedMaterial); Destroy(rightWeb.sharedMaterial);
         Cleanup(spider);
     }
 
@@ -1265,8 +1267,8 @@ public sealed class MainMenuChaosDirector : MonoBehaviour
 
     LineRenderer MakeWeb(Transform parent, string webName)
     {
-        // Webs are children of the spider, so Cleanup removes them. Their endpoints are set in
-        // world space.
+        // Webs are children of the spider, so Cleanup removes them; the event destroys their
+        // materials. Their endpoints are set in world space.
         GameObject web = new GameObject(webName); web.transform.SetParent(parent, false);
         LineRenderer line = web.AddComponent<LineRenderer>(); line.positionCount = 2; line.startWidth = 0.035f; line.endWidth = 0.02f;
         line.useWorldSpace = true; line.material = new Material(Shader.Find("Sprites/Default")); Color web0 = new Color(0.92f,0.95f,1f,0.95f); line.endColor=web0; line.startColor=web0; return line;

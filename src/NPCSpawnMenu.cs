@@ -141,8 +141,9 @@ public sealed class NPCSpawnMenu : MonoBehaviour
 
         if (move != 0)
         {
-            // Wraps in both directions, e.g. 5 options, index 1, move -3: (1 - 3 + 5) % 5 = 3.
-            selectedIndex = (selectedIndex + move + options.Length) % options.Length;
+            // Wraps in both directions, e.g. 5 options, index 1, move -3: ((1 - 3) % 5 + 5) % 5 = 3.
+            // A move of a whole row can be longer than the list, so the remainder is taken first.
+            selectedIndex = ((selectedIndex + move) % options.Length + options.Length) % options.Length;
         }
         // Confirm wins over cancel in the same frame. SpawnSelected already closes the menu.
         if (confirm)

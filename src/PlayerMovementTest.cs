@@ -394,6 +394,12 @@ public sealed class PlayerMovementTest : MonoBehaviour
         visual.gameObject.SetActive(true);
         visualRestPosition = visual.localPosition;
 
+        // The old hands' web and hook lines hang under the player, not the old visual, so they
+        // are destroyed with their materials before the new hands replace them.
+        foreach (HandState oldHand in new[] { leftHand, rightHand })
+            foreach (LineRenderer line in new[] { oldHand?.webLine, oldHand?.grappleHookLine })
+                if (line != null) { Destroy(line.sharedMaterial); Destroy(line.gameObject); }
+
         // This default grip offset is in arm-local space and is used only when the arm has no
         // existing grip child.
         leftHand   = CreateHand("L_Arm", new Vector3(-0.5f, -6.5f, 0f), fitGripToRenderedArm);
@@ -1339,6 +1345,8 @@ public sealed class PlayerMovementTest : MonoBehaviour
         hand.webAttached = false;
         hand.webAnchorTransform = null;
         hand.webAnchorBody = null;
+        // The swing ends with the last web, so a later web starts from the walk velocity again.
+        if (!LeftWebAttached && !RightWebAttached) webSwingVelocity = Vector3.zero;
         if (hand.webLine != null) hand.webLine.enabled = false;
         if (hand.grappleHookLine != null) hand.grappleHookLine.enabled = false;
     }
@@ -1410,7 +1418,9 @@ public sealed class PlayerMovementTest : MonoBehaviour
         if (selectedBody == null ||
             ((selectedBody.isKinematic && !ownedObstacleTaken) || selectedBody.mass > 25f))
         {
-            // Fixed or heavy objects fall back to reaching, not reparenting.
+            // Fixed or heavy objects fall back to reaching, not reparenting. Nothing is carried,
+            // so a shared interaction granted above is ended at once.
+            if (ownedObstacleTaken) BlockvilleLanMultiplayer.EndSharedObjectInteraction(selectedBody);
             hand.fixedAnchor = true;
             hand.anchorPoint = selected.point;
             hand.anchorTransform = selected.collider.transform;

@@ -21,6 +21,6 @@ public sealed class PoliceRobberRuntimeVerifier : MonoBehaviour
         if (police == null || robberNpc == null || robberPlayer == null)
             throw new System.Exception("Police/Robber runtime actors were lost during the play-mode reload.");
         // Disabling the component prevents post-reload input/pathfinding evolution.
-        police.enabled = false; robberNpc.enabled = false;
+        police.enabled = false; robberNpc.enabled = false; robberPlayer.enabled = false;
     }
 }

@@ -185,12 +185,14 @@ public sealed class SandWorm : MonoBehaviour
         }
         foreach (NPCWalker walker in FindObjectsByType<NPCWalker>(FindObjectsSortMode.None))
         {
+            if (!walker.isActiveAndEnabled) continue;
             CharacterController body = walker.GetComponent<CharacterController>();
             if (body == null || !body.enabled || !WithinStrike(mouth, walker.transform.position)) continue;
             walker.BreakApart(StrikeImpact(mouth, walker.transform.position));
         }
         foreach (ChaosChicken chicken in FindObjectsByType<ChaosChicken>(FindObjectsSortMode.None))
         {
+            if (!chicken.isActiveAndEnabled) continue;
             CapsuleCollider body = chicken.GetComponent<CapsuleCollider>();
             if (body == null || !body.enabled || !WithinStrike(mouth, chicken.transform.position)) continue;
             chicken.BreakApart(StrikeImpact(mouth, chicken.transform.position));

@@ -153,6 +153,9 @@ public sealed class SquishCubeNPC : MonoBehaviour
     {
         RaycastHit[] hits = Physics.RaycastAll(point + Vector3.up * 6f, Vector3.down, 30f,
                                                ~0, QueryTriggerInteraction.Ignore);
+        // RaycastAll returns hits in no set order, so they are sorted nearest-first and the
+        // topmost static surface is taken.
+        System.Array.Sort(hits, (left, right) => left.distance.CompareTo(right.distance));
         foreach (RaycastHit hit in hits)
         {
             // Characters and physics bodies are skipped, so only static colliders are taken as

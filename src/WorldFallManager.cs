@@ -76,7 +76,7 @@ public sealed class WorldFallRespawn : MonoBehaviour
         // A player parented under a car, or a body parented under a player, is skipped.
         if (transform.parent != null &&
             (GetComponent<PlayerMovementTest>() != null && GetComponentInParent<DriveableCar>() != null ||
-             GetComponent<Rigidbody>() != null && GetComponentInParent<PlayerMovementTest>() != null))
+             GetComponent<Rigidbody>() != null && transform.parent.GetComponentInParent<PlayerMovementTest>() != null))
         {
             return;
         }

@@ -178,6 +178,17 @@ namespace Blockville.Tests
             host.Execute("key Mouse0 down");
             host.Execute("frames 3");
             Assert.True(Player.RightWebAttached);
+            // A swing's momentum ends with its last web, so a later web starts from standing still.
+            host.Execute("key D down");
+            host.Execute("wait 1");
+            host.Execute("key D up");
+            host.Execute("key Mouse0 up");
+            host.Execute("wait 0.5");
+            host.Execute("key Mouse0 down");
+            host.Execute("frames 2");
+            Vector3 still = Player.transform.position;
+            host.Execute("frames 10");
+            Assert.True(Vector3.Distance(still, Player.transform.position) < 0.2f);
             host.Execute("key Mouse0 up");
             Become(host, "Batman");
             host.Execute("key Mouse1 down");

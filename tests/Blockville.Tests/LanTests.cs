@@ -251,6 +251,18 @@ namespace Blockville.Tests
                 host.Execute("frames 2");
                 Assert.Equal(9f, trolley.transform.position.z, 2);
 
+                // A box too heavy to carry is only hung from, so this game lets it go at once.
+                StandInEngine.FindByName("Light Box").GetComponent<Rigidbody>().mass = 30f;
+                host.Execute("look 300 0");
+                host.Execute("key W down");
+                host.Execute("frames 30");
+                host.Execute("key W up");
+                host.Execute("key Mouse0 down");
+                Assert.Equal("FREE|Green Movement Test Platform/Light Box", peer.Next(host, "FREE"));
+                host.Execute("key Mouse0 up");
+                peer.Send("CLAIM|Green Movement Test Platform/Light Box");
+                Assert.Equal("HOLD|Green Movement Test Platform/Light Box|2", peer.Next(host, "HOLD"));
+
                 peer.Send("SPAWNREQ|15|2|0.65|2|0");
                 peer.Send("SPAWNREQ|15|4|0.65|2|0");
                 Assert.StartsWith("SPAWN|1|15|", peer.Next(host, "SPAWN|"));

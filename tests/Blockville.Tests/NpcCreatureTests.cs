@@ -223,6 +223,11 @@ namespace Blockville.Tests
             Object.FindAnyObjectByType<NPCSpawner>().SpawnBob(Player.transform);
             BobRealityNPC bob = Find<BobRealityNPC>("BOB 1");
             Assert.True(bob.IsInReality && bob.CurrentEmote != BobRealityNPC.BobEmote.None);
+            // A BOB without a left arm still claps with the arm he has.
+            bob.leftArm = null;
+            bob.ForceEmoteForTesting(BobRealityNPC.BobEmote.Clap);
+            host.Execute("frames 1");
+            Assert.True(Quaternion.Angle(Quaternion.identity, bob.rightArm.localRotation) > 40f);
             host.Execute("wait 15");
             Assert.False(bob.IsInReality);
         }

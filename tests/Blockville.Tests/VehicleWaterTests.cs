@@ -109,6 +109,28 @@ namespace Blockville.Tests
         }
 
         [Fact]
+        public void TheGamesOwnBoatAndRunwayChecksPassOnceTheBoatIsDrivenAndThePlaneFlown()
+        {
+            GameHost host = Play.Start("--scene", "PlayerMovementTest");
+            Object.FindAnyObjectByType<BoatRuntimeVerifier>().runOnStart = true;
+            host.Execute("frames 3");
+            Play.Click(host, "START GAME");
+            host.Execute("key S down");
+            host.Execute("wait 4.4");
+            host.Execute("key S up");
+            host.Execute("press E");
+            host.Execute("key W down");
+            host.Execute("wait 2.5");
+            host.Execute("key W up");
+            Assert.True(Play.Logged("BOAT_RUNTIME_VERIFIED"));
+
+            host = Play.Start("--scene", "PlayerMovementTest", "--add", "FloatingIslandRuntimeVerifier");
+            host.Execute("key W down");
+            host.Execute("wait 2");
+            Assert.True(Play.Logged("FLOATING_ISLAND_RUNTIME_VERIFIED"));
+        }
+
+        [Fact]
         public void TheTrolleyRunsBothWaysAndStopsAtTheRailsEnds()
         {
             GameHost host = GameplayTests.Game();
