@@ -42,7 +42,7 @@ public class BlockvilleHandGrab : MonoBehaviour
     /// </summary>
     Vector3 DesiredPoint(Hand hand) => Shoulder(hand.isLeft) + walker.viewCamera.transform.forward * 0.83f;
     Vector3 GrabPoint(Hand hand) => hand.body == null ? DesiredPoint(hand) : hand.body.transform.TransformPoint(hand.localPoint);
-    public void SetButtons(bool l, bool r) { Set(left, l); Set(right, r); }
+    public void SetButtons(bool leftHeld, bool rightHeld) { Set(left, leftHeld); Set(right, rightHeld); }
     void Set(Hand hand, bool held)
     {
         hand.pressed = held;

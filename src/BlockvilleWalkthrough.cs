@@ -15,7 +15,7 @@ public class BlockvilleWalkthrough : MonoBehaviour
     float yaw, pitch = 16f, vertical, stride;
     bool firstPerson;
     Vector3 spawn;
-    Renderer[] body;
+    Renderer[] bodyRenderers;
     BlockvilleHandGrab hands;
 
     public float ViewYaw => yaw; public float ViewPitch => pitch;
@@ -25,7 +25,7 @@ public class BlockvilleWalkthrough : MonoBehaviour
     {
         motor = GetComponent<CharacterController>();
         spawn = transform.position;
-        body = characterVisual.GetComponentsInChildren<Renderer>();
+        bodyRenderers = characterVisual.GetComponentsInChildren<Renderer>();
         hands = GetComponent<BlockvilleHandGrab>();
     }
     void Start()
@@ -133,7 +133,7 @@ public class BlockvilleWalkthrough : MonoBehaviour
         // The body is hidden in first person or when the camera is within 1 m. Reaching arms stay
         // drawn.
         bool visible = !firstPerson && Vector3.Distance(desired, focus) > 1f;
-        foreach (Renderer r in body)
+        foreach (Renderer r in bodyRenderers)
             r.enabled = visible || (hands != null && ((r.transform == leftArm && hands.LeftReaching) || (r.transform == rightArm && hands.RightReaching)));
     }
     void OnGUI()

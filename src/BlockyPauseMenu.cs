@@ -63,7 +63,7 @@ public sealed class BlockyPauseMenu : MonoBehaviour
     private Gamepad ownerPad;
     private float noticeUntil;
     private GUIStyle titleStyle, subtitleStyle, buttonStyle, selectedStyle, smallStyle, bindingStyle;
-    private Texture2D panelTexture, cyanTexture, magentaTexture, darkButtonTexture, selectedTexture;
+    private Texture2D panelTexture, redTexture, darkRedTexture, darkButtonTexture, selectedTexture;
 
     private void Start()
     {
@@ -267,7 +267,7 @@ public sealed class BlockyPauseMenu : MonoBehaviour
     /// </summary>
     private void OnDestroy()
     {
-        foreach (Texture2D texture in new[] { panelTexture, cyanTexture, magentaTexture, darkButtonTexture, selectedTexture })
+        foreach (Texture2D texture in new[] { panelTexture, redTexture, darkRedTexture, darkButtonTexture, selectedTexture })
             if (texture != null) Destroy(texture);
         if (!IsPaused) return;
         GameplayInputLocked = false;
@@ -527,10 +527,10 @@ public sealed class BlockyPauseMenu : MonoBehaviour
         for (int i = 0; i < actions.Length; i++)
         {
             int row = i / 2, column = i % 2;
-            Rect row2 = new Rect(panel.x + 35f + column * (buttonWidth + gap), y + row * 57f, buttonWidth, 46f);
+            Rect cell = new Rect(panel.x + 35f + column * (buttonWidth + gap), y + row * 57f, buttonWidth, 46f);
             string current = BlockvilleInputBindings.KeyLabel(BlockvilleInputBindings.Get(actions[i]));
             string label = bindingIndex == i ? "[ PRESS KEY ]" : BlockvilleInputBindings.Label(actions[i]) + "  :  " + current;
-            if (GUI.Button(row2, label, i == selected || i == bindingIndex ? selectedStyle : buttonStyle)) { selected = i; BeginBinding(i); }
+            if (GUI.Button(cell, label, i == selected || i == bindingIndex ? selectedStyle : buttonStyle)) { selected = i; BeginBinding(i); }
         }
         int resetIndex = actions.Length, backIndex = resetIndex + 1;
         Rect reset = new Rect(panel.x + 35f, panel.yMax - 105f, buttonWidth, 48f);
@@ -604,10 +604,10 @@ public sealed class BlockyPauseMenu : MonoBehaviour
     private void DrawBlockPanel(Rect panel)
     {
         // The shadow is drawn first, offset 13 px, so the panel covers all but its edge.
-        GUI.DrawTexture(new Rect(panel.x + 13f, panel.y + 13f, panel.width, panel.height), magentaTexture);
-        GUI.DrawTexture(panel, cyanTexture);
+        GUI.DrawTexture(new Rect(panel.x + 13f, panel.y + 13f, panel.width, panel.height), darkRedTexture);
+        GUI.DrawTexture(panel, redTexture);
         GUI.DrawTexture(new Rect(panel.x, panel.y, panel.width, 9f), selectedTexture);
-        GUI.DrawTexture(new Rect(panel.x, panel.yMax - 9f, panel.width, 9f), magentaTexture);
+        GUI.DrawTexture(new Rect(panel.x, panel.yMax - 9f, panel.width, 9f), darkRedTexture);
         GUI.DrawTexture(new Rect(panel.x + 18f, panel.y + 18f, 48f, 10f), selectedTexture);
         GUI.DrawTexture(new Rect(panel.xMax - 66f, panel.y + 18f, 48f, 10f), selectedTexture);
     }
@@ -621,7 +621,7 @@ public sealed class BlockyPauseMenu : MonoBehaviour
         foreach (Rect raw in blocks)
         {
             Rect block = new Rect(Mathf.Clamp(raw.x, 3f, Screen.width - raw.width - 3f), Mathf.Clamp(raw.y, 3f, Screen.height - raw.height - 3f), raw.width, raw.height);
-            if (!block.Overlaps(panel)) GUI.DrawTexture(block, cyanTexture);
+            if (!block.Overlaps(panel)) GUI.DrawTexture(block, redTexture);
         }
     }
 
@@ -631,8 +631,8 @@ public sealed class BlockyPauseMenu : MonoBehaviour
         // on titleStyle.
         if (titleStyle != null) return;
         panelTexture = Solid(new Color(0f, 0f, 0f, 0f));
-        cyanTexture = Solid(new Color(0.94f, 0.035f, 0.07f, 0.96f));
-        magentaTexture = Solid(new Color(0.36f, 0.012f, 0.035f, 0.98f));
+        redTexture = Solid(new Color(0.94f, 0.035f, 0.07f, 0.96f));
+        darkRedTexture = Solid(new Color(0.36f, 0.012f, 0.035f, 0.98f));
         darkButtonTexture = Solid(new Color(0.19f, 0.018f, 0.035f, 0.98f));
         selectedTexture = Solid(new Color(1f, 0.63f, 0.08f, 1f));
         titleStyle = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontSize = 31, fontStyle = FontStyle.Bold };

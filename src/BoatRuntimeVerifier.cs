@@ -27,7 +27,7 @@ public sealed class BoatRuntimeVerifier : MonoBehaviour
         }
         // Both the start position and the boat's own water level are saved, and the level is put
         // back before any result is logged, including on failure.
-        Vector3 startTransform = transform.position;
+        Vector3 startPosition = transform.position;
         float normalWaterSurface = boat.waterSurfaceY;
         // Sink the hull hard enough to exercise the real collider slots.
         // These values are temporary and restored below.
@@ -38,7 +38,7 @@ public sealed class BoatRuntimeVerifier : MonoBehaviour
         yield return new WaitForSeconds(2f);
         // Y is zeroed so only horizontal travel counts and bobbing up and down cannot pass the
         // check.
-        float moved = Vector3.Distance(new Vector3(startTransform.x, 0f, startTransform.z),
+        float moved = Vector3.Distance(new Vector3(startPosition.x, 0f, startPosition.z),
             new Vector3(transform.position.x, 0f, transform.position.z));
         bool submerged = OceanWaterPhysics.IsSubmerged(transform.position);
         bool survived = OceanWaterPhysics.IsProtectedWatercraft(GetComponent<WorldFallRespawn>());

@@ -86,8 +86,8 @@ public sealed class BobRealityNPC : MonoBehaviour
         // Renderers stay on while shrinking away and turn off near zero. They are also on the
         // first frame of appearing, while presence is still 0.
         bool shouldShow = presence > 0.015f || IsInReality;
-        foreach (Renderer value in renderers) value.enabled = shouldShow;
-        foreach (Collider value in colliders) value.enabled = shouldShow;
+        foreach (Renderer renderer in renderers) renderer.enabled = shouldShow;
+        foreach (Collider collider in colliders) collider.enabled = shouldShow;
         AnimateEmote();
     }
 
@@ -114,8 +114,8 @@ public sealed class BobRealityNPC : MonoBehaviour
         SetReality(true, true, false);
         presence = 1f;
         if (visual != null) visual.localScale = visualScale;
-        foreach (Renderer value in renderers) value.enabled = true;
-        foreach (Collider value in colliders) value.enabled = true;
+        foreach (Renderer renderer in renderers) renderer.enabled = true;
+        foreach (Collider collider in colliders) collider.enabled = true;
     }
 
     public void HideNowForTesting()
@@ -125,8 +125,8 @@ public sealed class BobRealityNPC : MonoBehaviour
         presence = 0f;
         // 0.02 matches the SmoothStep floor, so Update continues from the same scale.
         if (visual != null) visual.localScale = visualScale * 0.02f;
-        foreach (Renderer value in renderers) value.enabled = false;
-        foreach (Collider value in colliders) value.enabled = false;
+        foreach (Renderer renderer in renderers) renderer.enabled = false;
+        foreach (Collider collider in colliders) collider.enabled = false;
     }
 
     /// <summary>
@@ -145,8 +145,8 @@ public sealed class BobRealityNPC : MonoBehaviour
         SetReality(true, true, true);
         presence = 1f;
         if (visual != null) visual.localScale = visualScale;
-        foreach (Renderer value in renderers) value.enabled = true;
-        foreach (Collider value in colliders) value.enabled = true;
+        foreach (Renderer renderer in renderers) renderer.enabled = true;
+        foreach (Collider collider in colliders) collider.enabled = true;
     }
 
     /// <summary>
@@ -211,11 +211,11 @@ public sealed class BobRealityNPC : MonoBehaviour
         Collider[] colliders = island.GetComponentsInChildren<Collider>(true);
         System.Collections.Generic.List<Collider> large =
             new System.Collections.Generic.List<Collider>();
-        foreach (Collider value in colliders)
+        foreach (Collider collider in colliders)
         {
-            if (!value.enabled || value.isTrigger || value.attachedRigidbody != null) continue;
-            if (value.bounds.size.x <= 2f || value.bounds.size.z <= 2f) continue;
-            large.Add(value);
+            if (!collider.enabled || collider.isTrigger || collider.attachedRigidbody != null) continue;
+            if (collider.bounds.size.x <= 2f || collider.bounds.size.z <= 2f) continue;
+            large.Add(collider);
         }
         for (int attempt = 0; attempt < 20 && large.Count > 0; attempt++)
         {
@@ -233,14 +233,14 @@ public sealed class BobRealityNPC : MonoBehaviour
             // RaycastAll returns hits in no set order. Sorting nearest first makes the first
             // accepted hit the topmost surface.
             System.Array.Sort(hits, (left, right) => left.distance.CompareTo(right.distance));
-            foreach (RaycastHit value in hits)
+            foreach (RaycastHit hit in hits)
             {
                 // Hits on objects whose root transform is not the island are passed over.
-                if (value.collider.transform.root != island) continue;
+                if (hit.collider.transform.root != island) continue;
                 // A normal.y of 0.65 or more accepts slopes up to about 49 degrees. Surfaces on
                 // moving bodies are refused.
-                if (value.normal.y < .65f || value.collider.attachedRigidbody != null) continue;
-                point = value.point; return true;
+                if (hit.normal.y < .65f || hit.collider.attachedRigidbody != null) continue;
+                point = hit.point; return true;
             }
         }
         point = default(Vector3); return false;

@@ -100,8 +100,8 @@ public sealed class CarImpactBreaker : MonoBehaviour
             // The body center is taken as 1.05 above the pivot. A hit is within 0.55 of the
             // collider, and ClosestPoint of an inside point gives distance 0.
             Vector3 playerCenter = player.transform.position + Vector3.up * 1.05f;
-            Vector3 f = carCollider.ClosestPoint(playerCenter) - playerCenter;
-            if (f.sqrMagnitude <= 0.55f * 0.55f) player.BreakApart(impact);
+            Vector3 offset = carCollider.ClosestPoint(playerCenter) - playerCenter;
+            if (offset.sqrMagnitude <= 0.55f * 0.55f) player.BreakApart(impact);
         }
         foreach (BlockvilleRemotePlayerProxy remote in FindObjectsByType<
                  BlockvilleRemotePlayerProxy>(FindObjectsSortMode.None))
@@ -126,8 +126,8 @@ public sealed class CarImpactBreaker : MonoBehaviour
             CharacterController body = npc.GetComponent<CharacterController>();
             if (body == null || !body.enabled) continue;
             Vector3 npcCenter = npc.transform.position + Vector3.up * 1.05f;
-            Vector3 f = carCollider.ClosestPoint(npcCenter) - npcCenter;
-            if (f.sqrMagnitude <= 0.55f * 0.55f) npc.BreakApart(impact);
+            Vector3 offset = carCollider.ClosestPoint(npcCenter) - npcCenter;
+            if (offset.sqrMagnitude <= 0.55f * 0.55f) npc.BreakApart(impact);
         }
         foreach (ChaosChicken chicken in FindObjectsByType<ChaosChicken>(
                  FindObjectsSortMode.None))
@@ -135,8 +135,8 @@ public sealed class CarImpactBreaker : MonoBehaviour
             CapsuleCollider body = chicken.GetComponent<CapsuleCollider>();
             if (body == null || !body.enabled) continue;
             Vector3 chickenCenter = chicken.transform.TransformPoint(body.center);
-            Vector3 f = carCollider.ClosestPoint(chickenCenter) - chickenCenter;
-            if (f.sqrMagnitude <= 0.5f * 0.5f) chicken.BreakApart(impact);
+            Vector3 offset = carCollider.ClosestPoint(chickenCenter) - chickenCenter;
+            if (offset.sqrMagnitude <= 0.5f * 0.5f) chicken.BreakApart(impact);
         }
         foreach (YetiHunter hunter in FindObjectsByType<YetiHunter>(
                  FindObjectsSortMode.None))
@@ -146,8 +146,8 @@ public sealed class CarImpactBreaker : MonoBehaviour
             Vector3 hunterCenter = body.bounds.center;
             // The hunter's reach is never less than 0.6, whatever the controller radius.
             float hunterReach = Mathf.Max(0.6f, body.radius);
-            Vector3 f = carCollider.ClosestPoint(hunterCenter) - hunterCenter;
-            if (f.sqrMagnitude <= hunterReach * hunterReach) hunter.BreakApart(impact);
+            Vector3 offset = carCollider.ClosestPoint(hunterCenter) - hunterCenter;
+            if (offset.sqrMagnitude <= hunterReach * hunterReach) hunter.BreakApart(impact);
         }
     }
 

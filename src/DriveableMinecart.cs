@@ -61,19 +61,19 @@ public sealed class DriveableMinecart : MonoBehaviour
         body.useGravity = false;
 
         // Turn off back-face culling so the cart's faces show from both sides.
-        foreach (var visual in GetComponentsInChildren<Renderer>(true))
+        foreach (var renderer in GetComponentsInChildren<Renderer>(true))
         {
             // Renderer.materials hands back per-renderer copies, so shared material assets are
             // left alone. The edited array is assigned back at the end.
-            var materials = visual.materials;
+            var materials = renderer.materials;
             foreach (var material in materials)
             {
                 if (material == null) continue;
                 if (material.HasProperty("_Cull")) material.SetInt("_Cull", 0);
                 if (material.HasProperty("_CullMode")) material.SetInt("_CullMode", 0);
             }
-            visual.materials = materials;
-            visual.enabled = true;
+            renderer.materials = materials;
+            renderer.enabled = true;
         }
     }
 

@@ -16,11 +16,11 @@ public sealed class FarmDoorRuntimeVerifier : MonoBehaviour
         var selection = FindAnyObjectByType<CharacterSelectionMenu>();
         if (selection != null) selection.enabled = false;
 
-        var knot = GameObject.Find("Farm and Forest Island");
+        var island = GameObject.Find("Farm and Forest Island");
         // Fail throws, so a missing island never reaches the lookup below.
-        if (knot == null) Fail("Farm and Forest Island is missing");
+        if (island == null) Fail("Farm and Forest Island is missing");
 
-        var doors = knot.GetComponentsInChildren<BlockvilleGrabbable>(true);
+        var doors = island.GetComponentsInChildren<BlockvilleGrabbable>(true);
         if (doors.Length != 8) Fail("expected 8 hinged doors and gates, found " + doors.Length);
 
         int dragged = 0;

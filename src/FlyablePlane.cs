@@ -234,7 +234,7 @@ public sealed class FlyablePlane : MonoBehaviour
         if ((pilot != null && passenger != null) || nearbyPlayer == null) return;
 
         var prompt = new Rect((Screen.width - 270) * 0.5f, Screen.height * 0.68f, 270, 42);
-        string button = pilot == null ? "pilot seat" : "rear seat";
-        GUI.Box(prompt, nearbyPlayer.AssignedGamepad != null ? "Press Y for the " + button : "Press E for the " + button);
+        string seatName = pilot == null ? "pilot seat" : "rear seat";
+        GUI.Box(prompt, nearbyPlayer.AssignedGamepad != null ? "Press Y for the " + seatName : "Press E for the " + seatName);
     }
 }

@@ -932,8 +932,8 @@ public sealed class MainMenuChaosDirector : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             // Rise for 1.1 s, hold until 3.2 s, then sink over 1.4 s, ending at 4.6 s.
-            float graph = elapsed < 1.1f ? elapsed / 1.1f : elapsed < 3.2f ? 1f : 1f - (elapsed - 3.2f) / 1.4f;
-            ghost.root.position = Vector3.Lerp(hidden, peeking, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(graph)));
+            float peekAmount = elapsed < 1.1f ? elapsed / 1.1f : elapsed < 3.2f ? 1f : 1f - (elapsed - 3.2f) / 1.4f;
+            ghost.root.position = Vector3.Lerp(hidden, peeking, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(peekAmount)));
             yield return null;
         }
 
@@ -1211,8 +1211,8 @@ public sealed class MainMenuChaosDirector : MonoBehaviour
             // Downward casts keep these colliders so the actor can land on them.
             if (ignoreSupportingSurfaces || direction.y > 0.001f)
             {
-                float collisionBottom = collider.bounds.max.y;
-                if (collisionBottom <= rootPosition.y + 0.075f)
+                float colliderTop = collider.bounds.max.y;
+                if (colliderTop <= rootPosition.y + 0.075f)
                     continue;
             }
 
@@ -1271,7 +1271,7 @@ public sealed class MainMenuChaosDirector : MonoBehaviour
         // materials. Their endpoints are set in world space.
         GameObject web = new GameObject(webName); web.transform.SetParent(parent, false);
         LineRenderer line = web.AddComponent<LineRenderer>(); line.positionCount = 2; line.startWidth = 0.035f; line.endWidth = 0.02f;
-        line.useWorldSpace = true; line.material = new Material(Shader.Find("Sprites/Default")); Color web0 = new Color(0.92f,0.95f,1f,0.95f); line.endColor=web0; line.startColor=web0; return line;
+        line.useWorldSpace = true; line.material = new Material(Shader.Find("Sprites/Default")); Color webColor = new Color(0.92f,0.95f,1f,0.95f); line.endColor=webColor; line.startColor=webColor; return line;
     }
 
     static void SetWeb(LineRenderer line, Vector3 hand, Vector3 roof) { line.SetPosition(0, hand); line.SetPosition(1, roof); }

@@ -168,8 +168,8 @@ public sealed class NPCSpawner : MonoBehaviour
         GameObject bob = Instantiate(bobTemplate, position, Quaternion.identity);
         bob.name = "BOB " + (++bobsSpawned);
         bob.SetActive(true);
-        BobRealityNPC hidden = bob.GetComponent<BobRealityNPC>();
-        if (hidden != null) hidden.ShowNow();
+        BobRealityNPC spawned = bob.GetComponent<BobRealityNPC>();
+        if (spawned != null) spawned.ShowNow();
     }
 
     /// <summary>

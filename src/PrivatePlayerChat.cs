@@ -274,8 +274,8 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         // 32 leaves a 16-pixel margin on each side of narrow viewports.
         float width = Mathf.Min(520f, view.width - 32f), left = view.x + 16f;
         // Camera pixel rects count y from the bottom and IMGUI counts from the top. This is the
-        // viewport's top edge in GUI space, so bottom + view.height is its lower edge.
-        float bottom = Screen.height - view.yMax;
+        // viewport's top edge in GUI space, so viewTop + view.height is its lower edge.
+        float viewTop = Screen.height - view.yMax;
         // Total retained history capacity is intentionally larger than either visible capacity.
         int visibleLines = open ? openHistoryLines : closedHistoryLines;
         List<ChatMessage> visible = new List<ChatMessage>();
@@ -293,7 +293,7 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         float promptHeight = open ? 62f : 0f, localHeight = (!open && Time.unscaledTime < localMessageUntil && localMessage.Length > 0) ? 34f : 0f;
         // Stacks lines upward from the prompt or local message. Example: a 1080-pixel view with
         // chat open and 5 lines puts the first line at 1080 - 16 - 62 - 120 = 902.
-        float lineHeight = 24f, top = bottom + view.height - 16f - promptHeight - localHeight - visible.Count * lineHeight;
+        float lineHeight = 24f, top = viewTop + view.height - 16f - promptHeight - localHeight - visible.Count * lineHeight;
         for (int i = 0; i < visible.Count; i++)
         {
             ChatMessage message = visible[i];
@@ -308,14 +308,14 @@ public sealed class PrivatePlayerChat : MonoBehaviour
         {
             // A 58-pixel box at 74 above the lower edge leaves the same 16-pixel bottom margin the
             // line stack assumes.
-            top = bottom + view.height - 74f;
+            top = viewTop + view.height - 74f;
             DrawBackground(new Rect(left, top, width, 58f), 0.72f);
             GUI.Label(new Rect(left + 10f, top + 4f, width - 20f, 20f), "CHAT — ENTER to send, ESC / B to cancel", promptStyle);
             GUI.Label(new Rect(left + 10f, top + 27f, width - 20f, 26f), "> " + draft, messageStyle);
         }
         else if (Time.unscaledTime < localMessageUntil && localMessage.Length > 0)
         {
-            top = bottom + view.height - 50f;
+            top = viewTop + view.height - 50f;
             DrawBackground(new Rect(left, top, width, 34f), 0.65f);
             GUI.Label(new Rect(left + 8f, top + 4f, width - 16f, 26f), localMessage, messageStyle);
         }

@@ -37,13 +37,13 @@ public sealed class WorldFallManager : MonoBehaviour
 
     private void Register(GameObject target)
     {
-        var fall = target.GetComponent<WorldFallRespawn>();
-        if (fall == null)
-            fall = target.AddComponent<WorldFallRespawn>();
+        var respawn = target.GetComponent<WorldFallRespawn>();
+        if (respawn == null)
+            respawn = target.AddComponent<WorldFallRespawn>();
 
         // Runs on every scan, so a limit set on a single WorldFallRespawn is overwritten within
         // half a second.
-        fall.fallLimitY = fallLimitY;
+        respawn.fallLimitY = fallLimitY;
     }
 }
 

@@ -249,8 +249,8 @@ public sealed class YetiHunter : MonoBehaviour
             passedExitEntrance = true;
             // This step takes it 3 units past the entrance toward the target. A target straight
             // above the entrance gives a zero vector, and then the entrance itself is used.
-            Vector3 paternTarget = Vector3.ProjectOnPlane(targetPosition - CaveEntrance, Vector3.up).normalized;
-            Vector3 exteriorPoint = CaveEntrance + paternTarget * 3f;
+            Vector3 towardTarget = Vector3.ProjectOnPlane(targetPosition - CaveEntrance, Vector3.up).normalized;
+            Vector3 exteriorPoint = CaveEntrance + towardTarget * 3f;
             if (Vector3.ProjectOnPlane(transform.position - exteriorPoint, Vector3.up).magnitude > 1.7f)
                 return exteriorPoint;
             leavingCaveThroughEntrance = false;
