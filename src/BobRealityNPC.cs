@@ -186,8 +186,7 @@ public sealed class BobRealityNPC : MonoBehaviour
             string name = names[Random.Range(0, names.Length)];
             GameObject island = GameObject.Find(name);
             if (island == null) continue;
-            Vector3 point;
-            if (!TryFindSurface(island.transform, out point)) continue;
+            if (!TryFindSurface(island.transform, out Vector3 point)) continue;
             // A new place must be at least 8 units from the old one. The runtime verifier checks
             // the same distance.
             if (Vector3.Distance(previous, point) < 8f) continue;

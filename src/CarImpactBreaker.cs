@@ -53,8 +53,7 @@ public sealed class CarImpactBreaker : MonoBehaviour
         // The previous center is updated before the speed check, so slow frames still track
         // position and a sweep never spans a stop.
         previousCenter = center; hasPreviousCenter = true;
-        Vector3 velocity = carBody.linearVelocity;
-        LastScanSpeed = velocity.magnitude;
+        LastScanSpeed = carBody.linearVelocity.magnitude;
         if (LastScanSpeed < minimumImpactSpeed) return;
 
         Vector3 impact = carBody.linearVelocity;
@@ -113,10 +112,9 @@ public sealed class CarImpactBreaker : MonoBehaviour
             // Remote players use the wider swept bounds and a 0.65 radius.
             float remoteClosestSquared = (sweptBounds.ClosestPoint(preview) - preview).sqrMagnitude;
             if (remoteClosestSquared > 0.65f * 0.65f) continue;
-            float cooldown;
             // Allows at most one break request per remote player per second of unscaled time,
             // instead of one every physics step.
-            if (remotePlayerBreakCooldown.TryGetValue(remote.PlayerId, out cooldown) &&
+            if (remotePlayerBreakCooldown.TryGetValue(remote.PlayerId, out float cooldown) &&
                 Time.unscaledTime < cooldown) continue;
             remotePlayerBreakCooldown[remote.PlayerId] = Time.unscaledTime + 1f;
             BlockvilleLanMultiplayer.RequestRemotePlayerBreak(remote.PlayerId, impact);

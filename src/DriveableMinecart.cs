@@ -5,7 +5,7 @@ using UnityEngine;
 public sealed class DriveableMinecart : MonoBehaviour
 {
     public bool rideable;
-    public UnityEngine.Transform seat;
+    public Transform seat;
     public float acceleration = 12f;     // metres per second squared
     public float maximumSpeed = 10f;      // metres per second
     public float railMinimumZ = -33f;
@@ -28,12 +28,12 @@ public sealed class DriveableMinecart : MonoBehaviour
     {
         if (!rideable || candidate == null || driver != null
             || candidate.IsDriving || seat == null) return false;
-        if (UnityEngine.Vector3.Distance(candidate.transform.position, transform.position) > BoardingDistance) return false;
+        if (Vector3.Distance(candidate.transform.position, transform.position) > BoardingDistance) return false;
 
         driver = candidate;
         // Clearing the nearby player hides the boarding prompt straight away.
         nearbyPlayer = null;
-        candidate.SetDriving(true, seat, UnityEngine.Vector3.zero);
+        candidate.SetDriving(true, seat, Vector3.zero);
         return candidate.IsDriving && candidate.transform.parent == seat;
     }
 
@@ -48,7 +48,7 @@ public sealed class DriveableMinecart : MonoBehaviour
 
         // The rider is dropped 1.8 m to the cart's right and 0.3 m up, clear of the cart.
         var exitPosition = transform.position + transform.right * 1.8f
-            + UnityEngine.Vector3.up * 0.3f;
+            + Vector3.up * 0.3f;
         rider.SetDriving(false, null, exitPosition);
     }
 
@@ -100,7 +100,7 @@ public sealed class DriveableMinecart : MonoBehaviour
         foreach (var candidate in FindObjectsByType<PlayerMovementTest>(FindObjectsSortMode.None))
         {
             if (candidate.IsDriving) continue;
-            float distance = UnityEngine.Vector3.Distance(candidate.transform.position, transform.position);
+            float distance = Vector3.Distance(candidate.transform.position, transform.position);
             if (distance <= BoardingDistance && distance < shortestDistance)
             {
                 nearbyPlayer = candidate;
@@ -128,7 +128,7 @@ public sealed class DriveableMinecart : MonoBehaviour
             return;
         }
 
-        UnityEngine.Vector2 control = driver != null ? driver.MoveAxes : Vector2.zero;
+        Vector2 control = driver != null ? driver.MoveAxes : Vector2.zero;
         // With no driver, currentSpeed is kept but the cart does not move.
         if (driver == null)
         {
@@ -138,17 +138,17 @@ public sealed class DriveableMinecart : MonoBehaviour
         float throttle = control.y;
         // With acceleration 12 and a 0.02 s step, speed changes by at most 0.24 m/s per step, so
         // full throttle reaches 10 m/s in about 0.83 s.
-        currentSpeed = UnityEngine.Mathf.MoveTowards(currentSpeed, throttle * maximumSpeed, acceleration * Time.fixedDeltaTime);
+        currentSpeed = Mathf.MoveTowards(currentSpeed, throttle * maximumSpeed, acceleration * Time.fixedDeltaTime);
         // Inside the 0.05 dead zone, an extra brake of 0.7 × acceleration is applied on top.
-        if (Mathf.Abs(throttle) < 0.05f) currentSpeed = UnityEngine.Mathf.MoveTowards(currentSpeed, 0f, acceleration * 0.7f * Time.fixedDeltaTime);
+        if (Mathf.Abs(throttle) < 0.05f) currentSpeed = Mathf.MoveTowards(currentSpeed, 0f, acceleration * 0.7f * Time.fixedDeltaTime);
 
-        UnityEngine.Vector3 localPosition = transform.localPosition;
+        Vector3 localPosition = transform.localPosition;
         // The rail runs along the parent's local Z. Reaching either end zeroes the speed so the
         // cart doesn't keep pressing against the stop.
-        float nextZ = UnityEngine.Mathf.Clamp(localPosition.z + currentSpeed * Time.fixedDeltaTime,
+        float nextZ = Mathf.Clamp(localPosition.z + currentSpeed * Time.fixedDeltaTime,
             railMinimumZ, railMaximumZ);
-        if (UnityEngine.Mathf.Approximately(nextZ, railMinimumZ)
-            || UnityEngine.Mathf.Approximately(nextZ, railMaximumZ)) currentSpeed = 0f;
+        if (Mathf.Approximately(nextZ, railMinimumZ)
+            || Mathf.Approximately(nextZ, railMaximumZ)) currentSpeed = 0f;
         localPosition.z = nextZ;
         // This requires the cart to have a parent. Position and rotation are given in that
         // parent's space.

@@ -34,7 +34,7 @@ public sealed class MainMenuRuntimeVerifier : MonoBehaviour
         if (director.characters == null || director.characters.Length != 49) Fail("character cast is incomplete");
         director.ShuffleOrder();
         // Ten distinct entries means each of the ten events appears exactly once, with no repeats.
-        if (director.LastShuffledOrder.Count != 10 || System.Linq.Enumerable.Distinct(director.LastShuffledOrder).Count() != 10)
+        if (director.LastShuffledOrder.Count != 10 || director.LastShuffledOrder.Distinct().Count() != 10)
         {
             Fail("random order does not contain every event exactly once");
         }

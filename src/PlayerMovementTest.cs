@@ -1058,8 +1058,7 @@ public sealed class PlayerMovementTest : MonoBehaviour
                 Bounds bounds = renderers[0].bounds;
                 for (int index = 1; index < renderers.Length; index++)
                     bounds.Encapsulate(renderers[index].bounds);
-                Vector3 wrist = new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
-                grip.position = wrist;
+                grip.position = new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
             }
         }
         return new HandState { arm = arm, grip = grip };

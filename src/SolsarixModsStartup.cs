@@ -48,7 +48,7 @@ public sealed class SolsarixModsStartup : MonoBehaviour
         // A culling mask of zero hides the whole stage, including the fragments still tumbling, so
         // the splash draws over plain black.
         splashCamera.cullingMask = 0;
-        splashCamera.backgroundColor = UnityEngine.Color.black;
+        splashCamera.backgroundColor = Color.black;
         // Drop the black overlay; OnGUI would otherwise keep drawing it over the splash.
         fadeAlpha = 0f;
         // The splash is driven by hand and must be drawn every frame until it reports finished.
@@ -265,8 +265,7 @@ public sealed class SolsarixModsStartup : MonoBehaviour
 
     void RotateFromRest(Transform item, float degrees)
     {
-        Quaternion rest;
-        if (item != null && restRotations.TryGetValue(item, out rest))
+        if (item != null && restRotations.TryGetValue(item, out Quaternion rest))
             item.localRotation = rest * Quaternion.Euler(degrees, 0f, 0f);
     }
 

@@ -66,8 +66,7 @@ public sealed class YetiGuardianRuntimeVerifier : MonoBehaviour
             Fail("the yeti broke a player seated in a car");
         if (yeti.CurrentTarget != player.transform)
             Fail("the yeti stopped chasing when it reached an occupied car");
-        Vector3 exitPosition = player.transform.position;
-        player.SetDriving(false, null, exitPosition);
+        player.SetDriving(false, null, player.transform.position);
         Destroy(testSeat);
         yield return Await(() => player.BreakCount > protectedPlayerBreaks, 4f,
             "the yeti did not attack after the chased player exited the car");

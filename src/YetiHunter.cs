@@ -144,9 +144,8 @@ public sealed class YetiHunter : MonoBehaviour
             transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(direction), 7f * Time.deltaTime);
             // Patrol and return speed is 55% of chase speed, for example 5.6 gives 3.08 units/s.
             float speed = target != null ? chaseSpeed : chaseSpeed * 0.55f;
-            bool crossingEntrance = returningHome || leavingCaveThroughEntrance;
             CollisionFlags flags = CollisionFlags.None;
-            if (crossingEntrance)
+            if (crossingCaveEntrance)
             {
                 // With collisions off, the transform is moved directly and y is pinned to home
                 // height so the Yeti cannot sink through the opening.
