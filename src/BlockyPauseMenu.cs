@@ -29,7 +29,7 @@ public sealed class BlockyPauseMenu : MonoBehaviour
     /// Also used as the character page size in DrawCharacters.
     /// </summary>
     public const int SharedOptionCount = 12;
-    private const int OptionCount = 13; // 12 shared settings + back
+    private const int OptionCount = SharedOptionCount + 1; // shared settings + back
     public CharacterSelectionMenu characterSelector;
     public SplitScreenPlayers splitScreen;
     public NPCSpawner npcSpawner;

@@ -17,7 +17,7 @@ public sealed class CynetraRuntimeVerifier : MonoBehaviour
         if (player == null || chat == null) Fail("player chat is unavailable");
         player.enabled = true;
 
-        chat.SubmitTextForTest("BLOCKVILLE.DEV.CYNETRA");
+        chat.SubmitTextForTest(PrivatePlayerChat.CynetraCode);
         // Wait one frame before checking that the chat code took effect.
         yield return null;
 

@@ -132,7 +132,7 @@ public sealed class MainMenuChaosDirector : MonoBehaviour
     public bool HasOptionsButton { get { return true; } }
     public bool HasQuitButton { get { return true; } }
     public bool HasCarHitsGuyEvent { get { return false; } }
-    public int MainMenuSettingsCount { get { return 12; } }
+    public int MainMenuSettingsCount { get { return BlockyPauseMenu.SharedOptionCount; } }
     public bool UsesCollisionSafeMovement { get { return true; } }
     public bool BlocksAllBuildingParts { get { return true; } }
     public bool SupportsMouseBackgroundDragging { get { return menuCamera != null; } }

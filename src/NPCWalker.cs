@@ -274,7 +274,7 @@ public sealed class NPCWalker : MonoBehaviour
         // The strike range uses the full 3D distance, while steering uses only the horizontal
         // part. After a strike the target is cleared and the walker stands still for this frame,
         // and the next frame searches again.
-        if (toTarget.magnitude <= 1.35f)
+        if (toTarget.magnitude <= ZombieCombat.AttackDistance)
         {
             ZombieCombat.BreakTarget(
                 zombieTarget,
@@ -304,10 +304,10 @@ public sealed class NPCWalker : MonoBehaviour
         robberFleeing = false;
         if (PoliceNPCEnabled)
         {
-            // 2025 is 45² m. Police keep a suspect only while it is still a Robber, within 45 m
+            // Police keep a suspect only while it is still a Robber, within 45 m
             // and on the home island.
             if (!PoliceRobberAI.IsRobber(policeTarget) ||
-                (policeTarget.position - transform.position).sqrMagnitude > 2025f ||
+                (policeTarget.position - transform.position).sqrMagnitude > PoliceRobberAI.PoliceChaseRange * PoliceRobberAI.PoliceChaseRange ||
                 !IsOnHomeIsland(policeTarget.position))
                 policeTarget = PoliceRobberAI.FindNearestRobber(
                     transform.position,

@@ -346,7 +346,7 @@ public sealed class PlayerMovementTest : MonoBehaviour
     private bool syrelorTeleportEnabled;
     private Vector3 webSwingVelocity;
     private bool jetpackActive;
-    private float jetpackFuel = 7f;
+    private float jetpackFuel = MandalorianJetpackDuration;
     private bool jetpackWasGrounded = true;
     private LineRenderer leftJetFlame;
     private LineRenderer rightJetFlame;
@@ -914,9 +914,9 @@ public sealed class PlayerMovementTest : MonoBehaviour
 
         Vector3 toTarget = zombieTarget.position - transform.position;
         Vector3 flatDirection = Vector3.ProjectOnPlane(toTarget, Vector3.up);
-        // The strike range of 1.35 uses full 3D distance, while steering uses only the horizontal
+        // The strike range uses full 3D distance, while steering uses only the horizontal
         // direction.
-        if (toTarget.magnitude <= 1.35f)
+        if (toTarget.magnitude <= ZombieCombat.AttackDistance)
         {
             ZombieCombat.BreakTarget(zombieTarget, transform.position, true);
             ResetZombieHunt();
@@ -1398,7 +1398,7 @@ public sealed class PlayerMovementTest : MonoBehaviour
         Rigidbody selectedBody = selected.collider.attachedRigidbody;
         // A granted shared interaction lets a kinematic body be carried instead of being treated
         // as fixed.
-        bool ownedObstacleTaken = selectedBody != null &&
+        bool interactionGranted = selectedBody != null &&
                                   BlockvilleLanMultiplayer.TryBeginSharedObjectInteraction(selectedBody);
         BlockvilleGrabbable grabbable = selectedBody != null
             ? selectedBody.GetComponent<BlockvilleGrabbable>()
@@ -1415,11 +1415,11 @@ public sealed class PlayerMovementTest : MonoBehaviour
         // Static, kinematic-and-not-granted, or heavier-than-25 targets become a hanging anchor,
         // and the object is left where it is.
         if (selectedBody == null ||
-            ((selectedBody.isKinematic && !ownedObstacleTaken) || selectedBody.mass > 25f))
+            ((selectedBody.isKinematic && !interactionGranted) || selectedBody.mass > 25f))
         {
             // Fixed or heavy objects fall back to reaching, not reparenting. Nothing is carried,
             // so a shared interaction granted above is ended at once.
-            if (ownedObstacleTaken) BlockvilleLanMultiplayer.EndSharedObjectInteraction(selectedBody);
+            if (interactionGranted) BlockvilleLanMultiplayer.EndSharedObjectInteraction(selectedBody);
             hand.fixedAnchor = true;
             hand.anchorPoint = selected.point;
             hand.anchorTransform = selected.collider.transform;
@@ -1463,10 +1463,10 @@ public sealed class PlayerMovementTest : MonoBehaviour
                 effectiveActorRadius * effectiveActorRadius) continue;
 
             Collider actorBounds = candidate.GetComponent<Collider>();
-            Vector3 comparableTarget = actorBounds != null
+            Vector3 closestPoint = actorBounds != null
                 ? actorBounds.ClosestPoint(handPosition)
                 : torso;
-            if (Vector3.Distance(comparableTarget, handPosition) >
+            if (Vector3.Distance(closestPoint, handPosition) >
                 MaximumGrabReachFromHand) continue;
 
             best = candidate;
